@@ -45,14 +45,14 @@ public sealed class BackupEntry {
     }
     //Get media kind from the path.
     public MediaKind GetEntryType() {
-        // With no path the entry is treated as a directory, and so is any path without the
-        // matching prefix.
+        // With no path the entry is treated as internal, and so is any path outside the memory
+        // card's prefix.
         if(this.GetPath() == null)
-            return MediaKind.Directory;
+            return MediaKind.Internal;
         // The prefix test is case-insensitive because the path is lowered first.
         if(this.GetPath().ToLower().StartsWith(StringResources.GetString(673677463)))
-            return MediaKind.Url;
-        return MediaKind.Directory;
+            return MediaKind.External;
+        return MediaKind.Internal;
     }
     //Get file size.
     public long GetSize() {

@@ -2532,9 +2532,9 @@ public sealed class MainForm : Form
             return;
         }
         BackupEntry entry = node.Tag as BackupEntry;
-        cms_explorer_fileremove.Enabled = entry.GetKind() == EntryType.Directory && wc.CheckPermission(AccessLevel.Browse, entry, null);
-        cms_ex_tvw_addultra.Visible = wc.CheckPermission(AccessLevel.Extended, entry, null);
-        tms_fileexplorer.Visible = wc.CheckPermission(AccessLevel.Upload, entry, null) && entry.GetKind() == EntryType.Directory;
+        cms_explorer_fileremove.Enabled = entry.GetKind() == EntryType.Directory && wc.CheckPermission(AccessLevel.Delete, entry, null);
+        cms_ex_tvw_addultra.Visible = wc.CheckPermission(AccessLevel.Admin, entry, null);
+        tms_fileexplorer.Visible = wc.CheckPermission(AccessLevel.Write, entry, null) && entry.GetKind() == EntryType.Directory;
         bool ignored = DeviceClient.History.Contains(entry.GetFullPath());
         cms_ex_tvw_exclusion_ignore.Visible = !ignored;
         cms_ex_tvw_exclusion_unignore.Visible = ignored;
@@ -2900,7 +2900,7 @@ public sealed class MainForm : Form
             nodetarget.Expand();
             nodetarget.EnsureVisible();
         }
-        if (wc.CheckPermission(AccessLevel.Upload, target, null))
+        if (wc.CheckPermission(AccessLevel.Write, target, null))
         {
             e.Effect = DragDropEffects.Copy;
             return;

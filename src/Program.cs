@@ -11,7 +11,7 @@ internal static class Program {
 		// from then on.
 		AppState.DataDirectory = Application.StartupPath + StringResources.GetString(673677530);
 		AppState.BackupDirectory = Settings.Default.BackupFolder;
-		AppState.AppDirectory = Application.StartupPath;
+		AppState.AppDirectory = Application.StartupPath + Path.DirectorySeparatorChar;
 		AppState.ApplicationPath = Application.StartupPath;
 
         Application.ThreadException += new ThreadExceptionEventHandler(Program.OnThreadException);
