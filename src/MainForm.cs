@@ -1453,9 +1453,8 @@ public sealed class MainForm : Form
                 {
                     DeviceClient.Mode = ConnectionMode.Basic;
                 }
-                // The reply has already been trimmed of CR and LF at both ends, so this comparison
-                // only matches if some inner text still ends in CR.
-                if (ret == ".0\r")
+                // An Extended-mode device answers ".0"; the reply has been trimmed of CR and LF.
+                if (ret == ".0")
                 {
                     ret = SendCommand("IDevInfo\r", -1);
                     if (ret != null)
@@ -1491,9 +1490,9 @@ public sealed class MainForm : Form
         // sent back. Basic mode reads parts[2].
         parts = ret.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-        // This prompt is shown only in None mode and only when the hidden override is off. Any
-        // answer except Cancel aborts the connection; Cancel continues.
-        if (DeviceClient.Mode == ConnectionMode.None && !is_allow_auto_connect && MessageBox.Show("Do not use - for Contoso Medical internal support only. Device " + parts[1] + " failed to respond to IVersion. Your device may be misconfigured. Please contact Contoso Medical DevOps for assistance, or accept to proceed with testing (not supported)", Application.ProductName, MessageBoxButtons.YesNoCancel) != System.Windows.Forms.DialogResult.Cancel)
+        // This prompt is shown only in None mode and only when the hidden override is off. Yes
+        // continues; any other answer aborts the connection.
+        if (DeviceClient.Mode == ConnectionMode.None && !is_allow_auto_connect && MessageBox.Show("Do not use - for Contoso Medical internal support only. Device " + parts[1] + " failed to respond to IVersion. Your device may be misconfigured. Please contact Contoso Medical DevOps for assistance, or accept to proceed with testing (not supported)", Application.ProductName, MessageBoxButtons.YesNoCancel) != System.Windows.Forms.DialogResult.Yes)
         {
             disconnect(true);
             return;
@@ -1517,12 +1516,10 @@ public sealed class MainForm : Form
         {
             AppState.Log("IIdentity response: " + ret);
             ret = ret.Trim(new char[] { '\n', '\r' });
-            parts = ret.Split(new char[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            parts = ret.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string part in parts)
             {
-                // Only identity segments that start with one of these product prefixes are listed.
-                // After splitting on ';' the prefix must also be followed by ';', so the segment
-                // is often dropped.
+                // Only identity lines that start with one of these product prefixes are listed.
                 if (part.ToUpper().StartsWith("WAVE;") || part.ToUpper().StartsWith("APGAR;") || part.ToUpper().StartsWith("PROLET;"))
                 {
                     lbx_blackbook.Items.Add(part);

@@ -1,45 +1,20 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using DrareNix.WaveBackup.Properties;
 using Xunit;
 
 // The main window with its real resources, and the permission rules.
 public class StartTests {
-    //Folders as Program.Main sets them, in a fresh temporary folder.
-    internal static string UseFolders() {
-        string root = Path.Combine(Path.GetTempPath(), "wavebackup-" + Guid.NewGuid().ToString("N"));
-        AppState.AppDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
-        AppState.DataDirectory = Path.Combine(root, "data");
-        AppState.BackupDirectory = Path.Combine(root, "backups");
-        Directory.CreateDirectory(AppState.DataDirectory);
-        Directory.CreateDirectory(AppState.BackupDirectory);
-        return root;
-    }
-
-    internal static object Call(object target, string method, params object[] args) {
-        MethodInfo info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-        try {
-            return info.Invoke(target, args);
-        } catch(TargetInvocationException ex) {
-            throw ex.InnerException;
-        }
-    }
-
-    internal static T Field<T>(object target, string name) {
-        return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-    }
-
     [Fact]
     public void MainWindowStartsWithItsResourcesAndProfiles() {
-        UseFolders();
+        Session.UseFolders();
         string blackbook = AppState.AppDirectory + "blackbook.txt";
         File.Delete(blackbook);
         MainForm form = new MainForm();
         Assert.NotNull(form.Icon);
-        Assert.Equal(9, Field<ImageList>(form, "ximageList").Images.Count);
-        TabControl tabs = Field<TabControl>(form, "tabControl1");
+        Assert.Equal(9, Session.Field<ImageList>(form, "ximageList").Images.Count);
+        TabControl tabs = Session.Field<TabControl>(form, "tabControl1");
         Assert.Equal(3, tabs.TabPages.Count);
         form.Show();
         Assert.True(File.Exists(Path.Combine(AppState.DataDirectory, "WaveBackup.log")));
