@@ -1807,7 +1807,7 @@ public sealed class MainForm : Form
                     DateTime stamp;
                     // Only backup folders named yyyyMMdd_HHmmss set the dates, for example
                     // 20240131_142500. Other folders still count toward the number.
-                    if (DateTime.TryParseExact(backupDir.Replace(localFolder + @"\", string.Empty), "yyyyMMdd_HHmmss", null, DateTimeStyles.AssumeLocal, out stamp))
+                    if (DateTime.TryParseExact(Path.GetFileName(backupDir), "yyyyMMdd_HHmmss", null, DateTimeStyles.AssumeLocal, out stamp))
                     {
                         if (stamp > latest)
                         {
@@ -1977,7 +1977,7 @@ public sealed class MainForm : Form
                         // The listing is tried up to 3 times; if all fail, children stays null.
                         for (int attempt = 0; listing == null && attempt < 3; attempt++)
                         {
-                            listing = wc.ListDirectory(remoteFolder, 0, -1, false);
+                            listing = wc.ListDirectory(remoteFolder, 65536, -1, false);
                         }
                         if (listing != null && listing.GetChildren() != null)
                         {
@@ -2735,10 +2735,10 @@ public sealed class MainForm : Form
                 {
                     FileInfo info = new FileInfo(job.DestinationPath);
                     // A download that reports success but has the wrong size is retried.
-                    // transferred stays true, so the loop ends unless size checks are tried again.
                     if (info.Length != job.SourceNode.GetSize())
                     {
                         AppState.Log("Not the right file size");
+                        transferred = false;
                         if (json_pb != null)
                         {
                             json_pb.ResetFileProgress();
@@ -3048,6 +3048,7 @@ public sealed class MainForm : Form
                     if (info.Length != job.SourceNode.GetSize())
                     {
                         AppState.Log("Not the right file size");
+                        transferred = false;
                         if (json_pb != null)
                         {
                             json_pb.ResetFileProgress();
