@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -87,12 +86,7 @@ public class FileExplorerTests : IDisposable {
         entry.SetName("old.log");
         entry.SetKind(EntryType.File);
         entry.SetSize(5);
-        Type jobType = typeof(MainForm).GetNestedType("CopyJob", BindingFlags.NonPublic);
-        object job = Activator.CreateInstance(jobType);
-        jobType.GetField("SourceNode").SetValue(job, entry);
-        jobType.GetField("DestinationPath").SetValue(job, Path.Combine(AppState.DataDirectory, "old.log"));
-        object queue = typeof(MainForm).GetField("json", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        queue.GetType().GetMethod("Add").Invoke(queue, new[] { job });
+        Session.Queue(form, entry, Path.Combine(AppState.DataDirectory, "old.log"));
         int before = File.ReadAllLines(Session.DeviceLog).Count(line => line.Contains("old.log"));
         using(Dialogs dialogs = new Dialogs(DialogResult.OK)) {
             Session.Call(form, "txfer");

@@ -76,6 +76,7 @@ internal static class Session {
 
     //A main window, loaded, with the shared link state reset.
     public static MainForm OpenWindow() {
+        DeviceClient.History.Clear();
         DeviceClient.Cancelled = false;
         DeviceClient.Mode = ConnectionMode.None;
         MainForm form = new MainForm();
@@ -86,6 +87,16 @@ internal static class Session {
     //Choose the port as the user does.
     public static void Connect(MainForm form) {
         Field<ComboBox>(form, "cb_comport").SelectedItem = Port;
+    }
+
+    //Queue a transfer job as the handlers do.
+    public static void Queue(MainForm form, BackupEntry source, string destination) {
+        Type jobType = typeof(MainForm).GetNestedType("CopyJob", BindingFlags.NonPublic);
+        object job = Activator.CreateInstance(jobType);
+        jobType.GetField("SourceNode").SetValue(job, source);
+        jobType.GetField("DestinationPath").SetValue(job, destination);
+        object queue = typeof(MainForm).GetField("json", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        queue.GetType().GetMethod("Add").Invoke(queue, new[] { job });
     }
 
     public static void CloseWindow(MainForm form) {
@@ -101,6 +112,8 @@ internal static class Session {
 // loop, and keeps their messages.
 internal sealed class Dialogs : IDisposable {
     public readonly List<string> Messages = new List<string>();
+    //The folder a folder dialog answers with.
+    public string Folder;
     private readonly Timer timer = new Timer();
 
     public Dialogs(DialogResult answer) {
@@ -111,6 +124,9 @@ internal sealed class Dialogs : IDisposable {
                     continue;
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                 Messages.Add(text == null ? form.Text : (string)text.GetValue(form));
+                FieldInfo owner = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+                if(owner != null && owner.GetValue(form) is FolderBrowserDialog)
+                    ((FolderBrowserDialog)owner.GetValue(form)).SelectedPath = Folder;
                 form.DialogResult = answer;
             }
         };
