@@ -18,7 +18,8 @@ public sealed partial class SerialConnection {
     //Bytes received since DiscardBuffers.
     private int bytesReceived;
 
-    //Open the port; "usbreconnect" opens the one used before again.
+    //Open the port, dropping what an earlier session left unread; "usbreconnect" opens the one
+    //used before again.
     public void Connect(string name) {
         if(name != "usbreconnect")
             this.portName = name;
@@ -26,6 +27,7 @@ public sealed partial class SerialConnection {
         this.port = new SerialPort(this.portName, 115200, Parity.None, 8, StopBits.One);
         this.port.Open();
         this.IsOpen = true;
+        this.DiscardBuffers();
     }
     public void Disconnect() {
         this.Close();
