@@ -341,7 +341,8 @@ public sealed class DeviceClient
     bool done = false;
     while ( !done )
     {
-      byte[] bytes = Encoding.ASCII.GetBytes( reply );
+      // One byte a character: the length and the data use all eight bits.
+      byte[] bytes = Encoding.GetEncoding( 28591 ).GetBytes( reply );
       // Reply bytes 13 and 14 hold the chunk length, little-endian, and the data starts at byte
       // 17.
       if ( bytes.Length < 17 )

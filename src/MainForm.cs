@@ -1617,7 +1617,7 @@ public sealed class MainForm : Form
             return;
         }
         string localPath = dialog.SelectedPath;
-        string folderName = localPath.Remove(0, localPath.LastIndexOf(@"\") + 1);
+        string folderName = Path.GetFileName(localPath);
         long size = GetDirectorySize(localPath);
         // Example payload: "IPush,123,MyApp - 4096", where 4096 is the local folder size in bytes.
         string payload = string.Concat("IPush,123,", folderName, " - ", size);
@@ -1629,9 +1629,8 @@ public sealed class MainForm : Form
         // is told the port and the upload is skipped.
         if (response.Contains("+ACK"))
         {
-            // Skips 8 characters from the start of "IPORT:", which is 6 long, so the two
-            // characters after the colon are dropped as well.
-            string port = response.Substring(response.IndexOf("IPORT:") + 8);
+            // The port follows "IPORT:", which is 6 long.
+            string port = response.Substring(response.IndexOf("IPORT:") + 6);
             port = port.Substring(0, port.IndexOf(";WLEN"));
             string message = "The device is waiting for a connection at port " + port;
             if (port == "0")
@@ -1675,12 +1674,12 @@ public sealed class MainForm : Form
         string remoteDir;
         foreach (string subdir in Directory.GetDirectories(dir))
         {
-            remoteDir = str + "/" + subdir.Remove(0, subdir.LastIndexOf(@"\") + 1);
+            remoteDir = str + "/" + Path.GetFileName(subdir);
             wc.DeleteRemote(remoteDir);
         }
         foreach (string subdir in Directory.GetDirectories(dir))
         {
-            CopyDirectoryTree(dir + @"\" + subdir.Remove(0, subdir.LastIndexOf(@"\") + 1), str + "/" + subdir.Remove(0, subdir.LastIndexOf(@"\") + 1));
+            CopyDirectoryTree(dir + @"\" + Path.GetFileName(subdir), str + "/" + Path.GetFileName(subdir));
         }
         foreach (string file in Directory.GetFiles(dir))
         {
@@ -2099,6 +2098,7 @@ public sealed class MainForm : Form
 
     private void Label13_Click(object sender, EventArgs e)
     {
+        new InputDialog().ShowDialog(this);
     }
 
     private void ExitToolStripMenuItem_Click(object sender, EventArgs e)

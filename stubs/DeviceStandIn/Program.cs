@@ -6,10 +6,12 @@
 //   --extended  answer IVersion as an Extended-mode device
 //   --ack-push  answer IPush with +ACK and the port the device waits at
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 internal static class DeviceStandIn {
     private const char Marker = '\u0010';
@@ -35,6 +37,7 @@ internal static class DeviceStandIn {
         extended = args.Contains("--extended");
         ackPush = args.Contains("--ack-push");
         Console.WriteLine("device stand-in on " + args[0] + " serving " + root);
+        new Thread(Receive) { IsBackground = true }.Start();
         try {
             while(true)
                 Serve();
@@ -44,11 +47,29 @@ internal static class DeviceStandIn {
         }
     }
 
-    private static int ReadByte() {
-        int value = input.ReadByte();
+    //Bytes as they arrive, -1 once the line is closed.
+    private static readonly BlockingCollection<int> received = new BlockingCollection<int>();
+
+    private static void Receive() {
+        int value;
+        do {
+            value = input.ReadByte();
+            received.Add(value);
+        } while(value >= 0);
+    }
+
+    //The next byte, or -1 when none comes within the timeout in milliseconds.
+    private static int ReadByte(int timeout) {
+        int value;
+        if(!received.TryTake(out value, timeout))
+            return -1;
         if(value < 0)
             throw new EndOfStreamException();
         return value;
+    }
+
+    private static int ReadByte() {
+        return ReadByte(Timeout.Infinite);
     }
 
     private static byte[] Read(int count) {
@@ -86,12 +107,10 @@ internal static class DeviceStandIn {
             PrefixedCommand(payload);
         } else if(first != '\n') {
             StringBuilder line = new StringBuilder();
-            // usbconnect comes without a line end.
-            for(int c = first; c != '\r'; c = ReadByte()) {
+            // A line ends with CR, or when no byte follows for 100 ms (usbconnect and the commands
+            // typed on the Command tab come without a line end).
+            for(int c = first; c != '\r' && c >= 0; c = ReadByte(100))
                 line.Append((char)c);
-                if(line.ToString() == "usbconnect")
-                    break;
-            }
             TextCommand(line.ToString());
         }
     }

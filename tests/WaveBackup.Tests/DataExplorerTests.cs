@@ -88,16 +88,11 @@ public class DataExplorerTests : IDisposable {
             tree.SelectedNode = Node("/app/user/spiro/logs");
             Session.Call(form, "cms_ex_tvw_Opening", null, new CancelEventArgs());
             Assert.True(Session.Field<ToolStripMenuItem>(form, "tms_fileexplorer").Available);
-            // As tms_explorerfolder_Click queues the files chosen in its dialog.
-            foreach(string file in new[] { first, second }) {
-                BackupEntry upload = new BackupEntry();
-                upload.SetName(file);
-                upload.SetPath(((BackupEntry)tree.SelectedNode.Tag).GetFullPath());
-                upload.SetSize(new FileInfo(file).Length);
-                upload.SetKind(EntryType.File);
-                Session.Queue(form, upload, file);
+            using(Dialogs dialogs = new Dialogs(DialogResult.OK)) {
+                dialogs.Files = new[] { first, second };
+                Session.Call(form, "tms_explorerfolder_Click", null, EventArgs.Empty);
+                Assert.Equal("Upload process running in background. Upon compeletion there will be a notification.", dialogs.Messages.Last());
             }
-            Session.Call(form, "txfer_upload");
         } finally {
             Settings.Default.AdvancedModeActive = advanced;
         }
@@ -136,7 +131,7 @@ public class DataExplorerTests : IDisposable {
         Assert.True(File.Exists(Path.Combine(logs, "events.log")));
         Assert.Empty(Directory.GetFiles(logs, "day*.log", SearchOption.AllDirectories));
 
-        form.Close();
+        Session.CloseByUser(form);
         Session.CloseWindow(form);
         Open();
         Session.Call(form, "btn_dir_Click", null, EventArgs.Empty);

@@ -60,7 +60,7 @@ internal static class Session {
 
     public static void StopDevice() {
         if(File.Exists(Pids))
-            Process.Start("bash", "-c 'kill $(cat " + Pids + ")'").WaitForExit();
+            Process.Start("bash", "-c \"kill $(cat " + Pids + ")\"").WaitForExit();
         File.Delete(Pids);
         for(int i = 0; i < 50 && File.Exists(Port); i++)
             System.Threading.Thread.Sleep(100);
@@ -99,6 +99,13 @@ internal static class Session {
         queue.GetType().GetMethod("Add").Invoke(queue, new[] { job });
     }
 
+    //Close the window as the user does. Its FormClosed handler calls Application.Exit, which
+    //leaves a quit message that would end the next dialog at once: a message loop takes it.
+    public static void CloseByUser(MainForm form) {
+        form.Close();
+        Application.Run();
+    }
+
     public static void CloseWindow(MainForm form) {
         if(DeviceClient.Connection != null)
             DeviceClient.Connection.Close();
@@ -112,8 +119,10 @@ internal static class Session {
 // loop, and keeps their messages.
 internal sealed class Dialogs : IDisposable {
     public readonly List<string> Messages = new List<string>();
-    //The folder a folder dialog answers with.
+    //What a folder dialog, a file dialog and a dialog with a text box answer with.
     public string Folder;
+    public string[] Files;
+    public string Input;
     private readonly Timer timer = new Timer();
 
     public Dialogs(DialogResult answer) {
@@ -124,13 +133,28 @@ internal sealed class Dialogs : IDisposable {
                     continue;
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                 Messages.Add(text == null ? form.Text : (string)text.GetValue(form));
-                FieldInfo owner = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
-                if(owner != null && owner.GetValue(form) is FolderBrowserDialog)
-                    ((FolderBrowserDialog)owner.GetValue(form)).SelectedPath = Folder;
-                form.DialogResult = answer;
+                FieldInfo field = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+                object owner = field == null ? null : field.GetValue(form);
+                TextBox input = form.Controls.OfType<TextBox>().FirstOrDefault();
+                if(owner is FileDialog) {
+                    // Typed into the file name box, as a user does; several names each in quotes.
+                    Dialog<ComboBox>(owner, "fileNameComboBox").Text = Files.Length == 1 ? Files[0] : "\"" + string.Join("\" \"", Files) + "\"";
+                    Dialog<Button>(owner, "openSaveButton").PerformClick();
+                } else if(input != null) {
+                    input.Text = Input;
+                    form.Controls.OfType<Button>().First().PerformClick();
+                } else {
+                    if(owner is FolderBrowserDialog)
+                        ((FolderBrowserDialog)owner).SelectedPath = Folder;
+                    form.DialogResult = answer;
+                }
             }
         };
         timer.Start();
+    }
+
+    private static T Dialog<T>(object dialog, string name) {
+        return (T)typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
     }
 
     public void Dispose() {

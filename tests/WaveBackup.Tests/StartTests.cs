@@ -21,7 +21,7 @@ public class StartTests {
         Assert.NotNull(ProfileStore.FindProfile("ecg"));
         Assert.Null(ProfileStore.FindProfile("nothing"));
         DeviceClient.History.Add("/app/ecg/logs");
-        form.Close();
+        Session.CloseByUser(form);
         Assert.Equal(new[] { "/app/ecg/logs" }, File.ReadAllLines(blackbook));
         DeviceClient.History.Clear();
         File.Delete(blackbook);
