@@ -61,9 +61,12 @@ public sealed partial class SerialConnection {
     }
     /// <summary>
     /// Sends the bytes and returns the reply, one character a byte, or null when none came within
-    /// the timeout in milliseconds (-1: the configured one, 0: do not wait).
+    /// the timeout in milliseconds (-1: the configured one, 0: do not wait), or when the port is
+    /// closed.
     /// </summary>
     public string Send(byte[] data, int timeout) {
+        if(this.port == null)
+            return null;
         if(timeout == -1)
             timeout = (int)Settings.Default.adv_TimeoutOtherCommands;
         try {
@@ -72,8 +75,13 @@ public sealed partial class SerialConnection {
             return timeout == 0 ? null : this.Receive(timeout);
         } catch(Exception ex) {
             AppState.LogException(this.portName, ex);
+            bool wasOpen = this.IsOpen;
             this.Close();
-            if(this.statusHandler != null)
+            // Raised once, after the operation under way has ended on the closed port.
+            SynchronizationContext context = SynchronizationContext.Current;
+            if(wasOpen && this.statusHandler != null && context != null)
+                context.Post(delegate { this.statusHandler(this, EventArgs.Empty); }, null);
+            else if(wasOpen && this.statusHandler != null)
                 this.statusHandler(this, EventArgs.Empty);
             return null;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -50,6 +51,27 @@ public class ConnectTests {
             }
             Assert.True(Session.Field<ComboBox>(form, "cb_comport").Enabled);
             Assert.False(Session.Field<Button>(form, "btn_dumpall").Enabled);
+        } finally {
+            Session.CloseWindow(form);
+        }
+    }
+
+    [Fact]
+    public void LinkThatFailsWhileConnectedResetsTheWindow() {
+        Session.UseFolders();
+        Session.StartDevice();
+        MainForm form = Session.OpenWindow();
+        try {
+            Session.Connect(form);
+            Session.StopDevice();
+            using(Dialogs dialogs = new Dialogs(DialogResult.OK)) {
+                Session.Call(form, "btn_dumpall_Click", null, EventArgs.Empty);
+                Application.DoEvents();
+                Assert.Single(dialogs.Messages);
+            }
+            Assert.Null(DeviceClient.Connection);
+            Assert.Empty(Session.Field<ListBox>(form, "lbx_blackbook").Items);
+            Assert.True(Session.Field<ComboBox>(form, "cb_comport").Enabled);
         } finally {
             Session.CloseWindow(form);
         }
