@@ -94,4 +94,22 @@ public class FileExplorerTests : IDisposable {
         }
         Assert.Equal(3, File.ReadAllLines(Session.DeviceLog).Count(line => line.Contains("old.log")) - before);
     }
+
+    [Fact]
+    public void UnknownApplicationIsNamedFromItsOwnXmlAndBackedUp() {
+        CheckBox extract = Session.Field<CheckBox>(form, "cb_autoanswer");
+        bool before = extract.Checked;
+        try {
+            extract.Checked = true;
+            Session.Call(form, "btn_dumpall_Click", null, EventArgs.Empty);
+            Assert.Equal("Oxygen Therapy", Row("oxy").SubItems[1].Text);
+            Assert.NotEqual(System.Drawing.Color.Red, Row("oxy").ForeColor);
+            Backup("oxy");
+        } finally {
+            extract.Checked = before;
+        }
+        string oxy = Directory.GetDirectories(Path.Combine(AppState.BackupDirectory, "oxy")).Single();
+        Assert.Equal(File.ReadAllBytes(Path.Combine(device, "app/user/oxy/logs/trend_last.txt")), File.ReadAllBytes(Path.Combine(oxy, "logs/trend_last.txt")));
+        Assert.True(File.Exists(Path.Combine(AppState.BackupDirectory, "oxy", "_UltraApp.xml")));
+    }
 }
