@@ -2103,7 +2103,9 @@ public sealed class MainForm : Form
 
     private void ExitToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        Application.Exit();
+        // Closing the window runs frmMain_FormClosed, which saves and then exits; Mono's
+        // Application.Exit closes the window without it.
+        Close();
     }
 
     private void OptionsToolStripMenuItem_Click(object sender, EventArgs e)

@@ -119,9 +119,10 @@ public class ServiceTests : IDisposable {
     [Fact]
     public void DownloadFileFetchesADeviceFile() {
         Connect();
-        // 1224 bytes: a whole chunk, then one of 200, whose length byte is above 0x7f.
-        File.WriteAllText(Path.Combine(device, "app/ecg/logs/report.txt"), new string('x', 1223) + "\n");
-        foreach(string file in new[] { "events.log", "report.txt" }) {
+        // 1224 bytes: a whole chunk, then one of 200, whose length byte is above 0x7f. The name
+        // repeats the folder's, so the compressed command holds a back-reference.
+        File.WriteAllText(Path.Combine(device, "app/ecg/logs/logs.logs.txt"), new string('x', 1223) + "\n");
+        foreach(string file in new[] { "events.log", "logs.logs.txt" }) {
             string local = Path.Combine(AppState.DataDirectory, file);
             new DeviceClient().DownloadFile("/app/ecg/logs/" + file, local);
             Assert.Equal(File.ReadAllBytes(Path.Combine(device, "app/ecg/logs", file)), File.ReadAllBytes(local));
