@@ -1310,8 +1310,7 @@ public sealed class MainForm : Form
         AppState.OpenLog();
         AppState.Log("Executable that loaded this library: " + Application.ExecutablePath);
         AppState.Log("Executable version: " + Application.ProductVersion);
-        // The label says CRC32, but the value written is the data directory path.
-        AppState.Log("Executable CRC32: " + AppState.DataDirectory);
+        AppState.Log("Executable CRC32: " + new Crc32Calculator().ComputeChecksum(File.ReadAllBytes(Application.ExecutablePath)));
         AppState.Log("Command line: " + Environment.CommandLine);
         AppState.Log("OS: " + Environment.OSVersion.VersionString);
         AppState.Log("OS Version " + Environment.OSVersion.Platform.ToString());
@@ -2588,8 +2587,14 @@ public sealed class MainForm : Form
 
     private void tms_filecontext_remove_Click(object sender, EventArgs e)
     {
+        TreeNode node = tvw_filesystem.SelectedNode;
+        if (node == null)
+        {
+            return;
+        }
         disconnect(false);
-        treenode_opendir(tvw_filesystem.SelectedNode);
+        wc.DeleteRemote((node.Tag as BackupEntry).GetFullPath());
+        treenode_opendir(node.Parent);
         DeviceClient.Cancelled = false;
         disconnect(true);
         SetStatusText("Idle");

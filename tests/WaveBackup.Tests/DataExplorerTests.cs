@@ -101,6 +101,24 @@ public class DataExplorerTests : IDisposable {
     }
 
     [Fact]
+    public void RemovesAFolderFromTheDeviceAndTheTree() {
+        Session.Call(form, "btn_dir_Click", null, EventArgs.Empty);
+        bool advanced = Settings.Default.AdvancedModeActive;
+        try {
+            Settings.Default.AdvancedModeActive = true;
+            tree.SelectedNode = Node("/app/user/spiro/logs");
+            Session.Call(form, "cms_ex_tvw_Opening", null, new CancelEventArgs());
+            Assert.True(Session.Field<ToolStripMenuItem>(form, "cms_explorer_fileremove").Enabled);
+            Session.Call(form, "tms_filecontext_remove_Click", null, EventArgs.Empty);
+        } finally {
+            Settings.Default.AdvancedModeActive = advanced;
+        }
+        Assert.False(Directory.Exists(Path.Combine(device, "app/user/spiro/logs")));
+        Assert.True(File.Exists(Path.Combine(device, "app/user/spiro/config/settings.ini")));
+        Assert.Equal(new[] { "config" }, Node("/app/user/spiro").Nodes.Cast<TreeNode>().Select(node => node.Name));
+    }
+
+    [Fact]
     public void ExploreFolderShowsOnlyWherePermitted() {
         Session.Call(form, "btn_dir_Click", null, EventArgs.Empty);
         ToolStripMenuItem explore = Session.Field<ToolStripMenuItem>(form, "tms_fileexplorer");
