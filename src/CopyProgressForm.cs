@@ -170,9 +170,9 @@ public sealed class CopyProgressForm : Form {
         this.fileDone = bytesDone;
         DateTime now = DateTime.Now;
         TimeSpan timeSpan = now.Subtract(this.lastUpdate);
-        // Recomputes the estimate at most once per second to keep the label readable. The bars
-        // still update on every call.
-        if(timeSpan.TotalMilliseconds >= 1000.0) {
+        // Recomputes the estimate at most once per second to keep the label readable, and only once
+        // bytes have come, as no speed gives no estimate. The bars still update on every call.
+        if(timeSpan.TotalMilliseconds >= 1000.0 && this.finishedLength + this.fileDone > 0) {
             double done = this.finishedLength + this.fileDone;
             TimeSpan ts = now.Subtract(this.startTime);
             // Average speed since the start, in bytes per second. Example: 2,048,000 bytes done

@@ -6,9 +6,10 @@ using System;
 /// </summary>
 public sealed class Crc32Calculator {
     /// <summary>
-    /// Default polynomial, used by the parameterless constructor.
+    /// Default polynomial, used by the parameterless constructor: 0x8005 bit-reversed (0xA001), as
+    /// the right-shifting table needs.
     /// </summary>
-    private ushort polynomial = 32773;
+    private ushort polynomial = 40961;
     private ushort[] table = new ushort[256];
     //Constructor
     public Crc32Calculator() {

@@ -322,6 +322,8 @@ public sealed class DeviceClient
 
   public void DeleteRemote( string path )
   {
+    if ( Connection == null )
+      return;
     // The length prefix is the path length plus 3.
     int length = path.Length + 3;
     string command = StringResources.GetString( 673678928 ) + IntToChars( length ) + StringResources.GetString( 673681148 ) + path + StringResources.GetString( 673681102 );
@@ -330,6 +332,8 @@ public sealed class DeviceClient
 
   public void DownloadFile( string remotePath, string localPath )
   {
+    if ( Connection == null )
+      return;
     string body = StringResources.GetString( 673681107 ) + remotePath + StringResources.GetString( 673679097 );
     body = SerialConnection.Compress( body );
     // The length is taken from the compressed body, since that is what goes on the wire.
@@ -341,6 +345,9 @@ public sealed class DeviceClient
     bool done = false;
     while ( !done )
     {
+      // No answer in time: nothing is written.
+      if ( reply == null )
+        return;
       // One byte a character: the length and the data use all eight bits.
       byte[] bytes = Encoding.GetEncoding( 28591 ).GetBytes( reply );
       // Reply bytes 13 and 14 hold the chunk length, little-endian, and the data starts at byte
@@ -485,6 +492,8 @@ public sealed class DeviceClient
 
   public bool UploadFile( string localFile, string remoteFolder, CopyProgressForm progress )
   {
+    if ( Connection == null )
+      return false;
     string remotePath = remoteFolder + StringResources.GetString( 673677408 ) + Path.GetFileName( localFile );
     int length = remotePath.Length + 7;
     string command = StringResources.GetString( 673678928 ) + IntToChars( length ) + StringResources.GetString( 673681332 ) + remotePath + StringResources.GetString( 673681102 );
@@ -615,7 +624,7 @@ public sealed class DeviceClient
     // Frames shorter than 6 bytes are rejected before any index is read.
     if ( bytes.Length < 6 )
       return false;
-    if ( bytes[ 0 ] != 0x7f && bytes[ bytes.Length - 1 ] != 0x7e )
+    if ( bytes[ 0 ] != 0x7f || bytes[ bytes.Length - 1 ] != 0x7e )
       return false;
     if ( bytes.Length == 6 )
       return true;
@@ -643,7 +652,7 @@ public sealed class DeviceClient
     Crc16Calculator crcGenerator = new Crc16Calculator( ChannelId.All, 0x8005 );
     
     byte[] checksum = crcGenerator.ComputeChecksumBytes( bytesList.ToArray() );
-    if ( checksum[ 0 ] != crc[ 0 ] && checksum[ 1 ] != crc[1] )
+    if ( checksum[ 0 ] != crc[ 0 ] || checksum[ 1 ] != crc[1] )
       return false;
     
     return true;

@@ -119,8 +119,8 @@ public sealed class MainForm : Form
     internal static MainForm Instance;
 
     /// <summary>
-    /// Client for listing, downloading and uploading; onDisconnect sets it to null and
-    /// cb_comport_SelectedIndexChanged recreates it.
+    /// Client for listing, downloading and uploading; onDisconnect replaces it with a new one, to
+    /// which cb_comport_SelectedIndexChanged adds the message handler.
     /// </summary>
     private DeviceClient wc = new DeviceClient();
 
@@ -1234,9 +1234,10 @@ public sealed class MainForm : Form
         DeviceClient.Cancelled = true;
         Application.DoEvents();
 
-        // Both are nulled so the next port selection builds a new connection and a new client.
+        // The connection is nulled so the next port selection builds a new one; the new client has
+        // no connection to use until then.
         DeviceClient.Connection = null;
-        wc = null;
+        wc = new DeviceClient();
 
         AppState.Log("Disconnect called from main window exit");
 
@@ -1486,7 +1487,7 @@ public sealed class MainForm : Form
         }
 
         // Empty entries are dropped, so the number of parts depends on how many lines the device
-        // sent back. Basic mode reads parts[2].
+        // sent back. Basic mode reads parts[2] when there is one.
         parts = ret.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
         // This prompt is shown only in None mode and only when the hidden override is off. Yes
@@ -1499,7 +1500,10 @@ public sealed class MainForm : Form
         if (DeviceClient.Mode == ConnectionMode.Basic)
         {
             lbx_blackbook.Items.Add(parts[0]);
-            lbx_blackbook.Items.Add(parts[1] + " - " + parts[2]);
+            if (parts.Length > 2)
+            {
+                lbx_blackbook.Items.Add(parts[1] + " - " + parts[2]);
+            }
         }
         else
         {
@@ -1623,6 +1627,11 @@ public sealed class MainForm : Form
         // Frame format: '<', the length encoded by IntToChars, '>', then the payload and CR.
         string frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
         string response = SendCommand(frame, -1);
+        // No answer in time: nothing is pushed.
+        if (response == null)
+        {
+            return;
+        }
 
         // An ACK reply means the device opened a port and waits for a connection there. The user
         // is told the port and the upload is skipped.
@@ -1701,6 +1710,11 @@ public sealed class MainForm : Form
             devicepage("Sending command: " + str);
         }
 
+        // Before a port is chosen and after a disconnect there is no connection, so no answer.
+        if (DeviceClient.Connection == null)
+        {
+            return null;
+        }
         string ret = DeviceClient.Connection.SendCommand(str, true, timeout);
         return ret;
     }
@@ -1972,7 +1986,8 @@ public sealed class MainForm : Form
                     {
                         SetStatusText("Enumerating entire " + remoteRoot + "/" + logItem.GetValue());
                         BackupEntry listing = null;
-                        // The listing is tried up to 3 times; if all fail, children stays null.
+                        // The listing is tried up to 3 times; if all fail, children stays null and
+                        // the item is skipped.
                         for (int attempt = 0; listing == null && attempt < 3; attempt++)
                         {
                             listing = wc.ListDirectory(remoteFolder, 65536, -1, false);
@@ -1982,6 +1997,10 @@ public sealed class MainForm : Form
                             children = listing.GetChildren();
                             listings.Add(remoteFolder, children);
                         }
+                    }
+                    if (children == null)
+                    {
+                        continue;
                     }
                     string localFolder = backupFolder + @"\" + logItem.GetValue().Replace("/", @"\");
                     if (!IsWithinFolder(backupFolder, localFolder))
@@ -2361,7 +2380,13 @@ public sealed class MainForm : Form
                 SetStatusText("Idle");
                 return;
             }
-            wc.DownloadEntry(entry, localFile, json_pb, -1);
+            if (!wc.DownloadEntry(entry, localFile, json_pb, -1))
+            {
+                MessageBox.Show("Failed to transfer file. Please try again.", Application.ProductName);
+                disconnect(true);
+                SetStatusText("Idle");
+                return;
+            }
             Process viewer = new Process();
             viewer.EnableRaisingEvents = true;
             viewer.StartInfo.FileName = localFile;
@@ -2815,13 +2840,13 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Runs on the serial port's thread and writes to the text box directly.
+    /// Runs on the serial port's thread; the text box is written on the UI thread.
     /// </summary>
     private void ResponseEvent(object sender, SerialDataReceivedEventArgs e)
     {
         string response = write_comport.ReadExisting();
         TextBox box = tbx_binfile;
-        box.Text = box.Text + response + "\n";
+        box.BeginInvoke(new MethodInvoker(delegate { box.Text = box.Text + response + "\n"; }));
     }
 
     private void CheckBox24_Click(object sender, EventArgs e)

@@ -3,10 +3,10 @@
 # pseudo-terminals with socat and serves FOLDER as the device on PORT, then returns
 # and leaves both running (stop them with: kill $(cat /tmp/wavebackup-device.pids)).
 # The program must run with LD_PRELOAD=<this folder>/bin/ptyioctl.so to open the port.
-# Usage: start-device.sh FOLDER [--extended] [--ack-push]     (PORT defaults to /dev/ttyUSB9)
+# Usage: start-device.sh FOLDER [--extended] [--ack-push] [--no-version]     (PORT defaults to /dev/ttyUSB9)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-folder=$(cd "${1:?usage: start-device.sh FOLDER [--extended] [--ack-push]}" && pwd)
+folder=$(cd "${1:?usage: start-device.sh FOLDER [--extended] [--ack-push] [--no-version]}" && pwd)
 shift
 port=${PORT:-/dev/ttyUSB9}
 pids=${PIDS:-/tmp/wavebackup-device.pids}

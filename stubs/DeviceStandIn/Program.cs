@@ -2,8 +2,9 @@
 // pseudo-terminal and serves a folder as the device's file system. Listings, reads, uploads and
 // deletes are real file operations on that folder; the identity commands answer fixed facts.
 //
-// Usage: mono DeviceStandIn.exe PTY FOLDER [--extended] [--ack-push]
+// Usage: mono DeviceStandIn.exe PTY FOLDER [--extended] [--ack-push] [--no-version]
 //   --extended  answer IVersion as an Extended-mode device
+//   --no-version  answer IVersion as an unknown command, in one line
 //   --ack-push  answer IPush with +ACK and the port the device waits at
 using System;
 using System.Collections.Concurrent;
@@ -23,6 +24,7 @@ internal static class DeviceStandIn {
     private static string root;
     private static bool extended;
     private static bool ackPush;
+    private static bool noVersion;
     //Open listings and reads: the frames still to send for each handle.
     private static readonly Dictionary<int, Queue<byte[]>> handles = new Dictionary<int, Queue<byte[]>>();
     private static int nextHandle = 0x11;
@@ -36,6 +38,7 @@ internal static class DeviceStandIn {
         root = Path.GetFullPath(args[1]);
         extended = args.Contains("--extended");
         ackPush = args.Contains("--ack-push");
+        noVersion = args.Contains("--no-version");
         Console.WriteLine("device stand-in on " + args[0] + " serving " + root);
         new Thread(Receive) { IsBackground = true }.Start();
         try {
@@ -140,7 +143,7 @@ internal static class DeviceStandIn {
 
     private static void TextCommand(string command) {
         Console.WriteLine("text: " + command);
-        switch(command) {
+        switch(noVersion && command == "IVersion" ? "unknown" : command) {
             case "IPoll":
                 Reply(Ack);
                 break;
@@ -223,7 +226,8 @@ internal static class DeviceStandIn {
         Console.WriteLine("frame: " + text.Replace('\u0013', ' '));
         int quote = text.IndexOf('"');
         string path = Local(text.Substring(quote + 1).TrimEnd('"'));
-        if(text.StartsWith("LIST\u0013"))
+        // A folder that is not there is refused, as a file that is not there is.
+        if(text.StartsWith("LIST\u0013") && Directory.Exists(path))
             Open(Listing(path));
         else if(text.StartsWith("OPEN") && File.Exists(path))
             Open(Chunks(File.ReadAllBytes(path)));
@@ -245,8 +249,6 @@ internal static class DeviceStandIn {
 
     private static Queue<byte[]> Listing(string folder) {
         Queue<byte[]> frames = new Queue<byte[]>();
-        if(!Directory.Exists(folder))
-            return frames;
         frames.Enqueue(Entry(".", 2, 0, Directory.GetLastWriteTime(folder)));
         frames.Enqueue(Entry("..", 2, 0, Directory.GetLastWriteTime(folder)));
         foreach(string directory in Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal))

@@ -39,6 +39,21 @@ public class ConnectTests {
     }
 
     [Fact]
+    public void DeviceThatDoesNotKnowIVersionIsTakenAsBasic() {
+        Session.UseFolders();
+        Session.StartDevice("--no-version");
+        MainForm form = Session.OpenWindow();
+        try {
+            Session.Connect(form);
+            Assert.Equal(ConnectionMode.Basic, DeviceClient.Mode);
+            Assert.Equal(new object[] { "INVALID_COMMAND_MSG", "WAVE;WAVE-300;SN104233;Ward 4" }, Session.Field<ListBox>(form, "lbx_blackbook").Items.Cast<object>().Take(2));
+        } finally {
+            Session.CloseWindow(form);
+            Session.StopDevice();
+        }
+    }
+
+    [Fact]
     public void PortThatCannotOpenShowsTheFailure() {
         Session.UseFolders();
         Session.StartDevice();
@@ -72,6 +87,10 @@ public class ConnectTests {
             Assert.Null(DeviceClient.Connection);
             Assert.Empty(Session.Field<ListBox>(form, "lbx_blackbook").Items);
             Assert.True(Session.Field<ComboBox>(form, "cb_comport").Enabled);
+            // With no port chosen again, the Data Explorer and a typed command find no device.
+            Session.Field<TabControl>(form, "tabControl1").SelectedTab = Session.Field<TabPage>(form, "tab_dataexplorer");
+            Assert.Empty(Session.Field<TreeView>(form, "tvw_filesystem").Nodes);
+            Session.Call(form, "btn_identifydevice_Click", null, EventArgs.Empty);
         } finally {
             Session.CloseWindow(form);
         }

@@ -70,6 +70,14 @@ public class FileExplorerTests : IDisposable {
     }
 
     [Fact]
+    public void FolderThatCannotBeListedIsSkipped() {
+        Directory.Delete(Path.Combine(device, "app/user/spiro/logs"), true);
+        Backup("spiro");
+        string spiro = Directory.GetDirectories(Path.Combine(AppState.BackupDirectory, "spiro")).Single();
+        AssertSameFile(Path.Combine(device, "app/user/spiro/config/settings.ini"), Path.Combine(spiro, "config/settings.ini"));
+    }
+
+    [Fact]
     public void RefusesANameThatLeavesTheBackupFolder() {
         ListViewItem evil = list.Items.Add("../../evil");
         evil.SubItems.Add("");

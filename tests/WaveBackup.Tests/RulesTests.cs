@@ -58,6 +58,8 @@ public class RulesTests {
         broken[12] ^= 0xff;
         broken[13] ^= 0xff;
         Assert.False(client.IsValidFrame(broken));
+        broken[12] = frame[12];
+        Assert.False(client.IsValidFrame(broken));
 
         byte[] joined = new byte[frame.Length + 6];
         frame.CopyTo(joined, 0);
@@ -70,6 +72,11 @@ public class RulesTests {
         joined[14] = 0;
         Assert.Null(client.SplitFrames(joined));
         Assert.Null(client.SplitFrames(new byte[] { 0x7f, 1, 0 }));
+    }
+
+    [Fact]
+    public void ExecutableChecksumIsTheStandardCrc16() {
+        Assert.Equal(0xBB3D, new Crc32Calculator().ComputeChecksum(System.Text.Encoding.ASCII.GetBytes("123456789")));
     }
 
     [Fact]

@@ -105,7 +105,7 @@ public class ServiceTests : IDisposable {
     }
 
     [Fact]
-    public void PushToAWaitingDeviceShowsItsPort() {
+    public void PushStopsWhenTheDeviceWaitsOrDoesNotAnswer() {
         Connect("--ack-push");
         ShowServiceTabs();
         using(Dialogs dialogs = new Dialogs(DialogResult.OK)) {
@@ -114,6 +114,12 @@ public class ServiceTests : IDisposable {
             Assert.Equal("The device is waiting for a connection at port 50123", dialogs.Messages.Last());
         }
         Assert.False(Directory.Exists(Path.Combine(device, "app", "newapp")));
+        Session.SilenceDevice();
+        using(Dialogs dialogs = new Dialogs(DialogResult.OK)) {
+            dialogs.Folder = MakeApplication();
+            Session.Call(form, "btn_reboot_Click", null, EventArgs.Empty);
+            Assert.Single(dialogs.Messages);
+        }
     }
 
     [Fact]
@@ -127,6 +133,9 @@ public class ServiceTests : IDisposable {
             new DeviceClient().DownloadFile("/app/ecg/logs/" + file, local);
             Assert.Equal(File.ReadAllBytes(Path.Combine(device, "app/ecg/logs", file)), File.ReadAllBytes(local));
         }
+        Session.SilenceDevice();
+        new DeviceClient().DownloadFile("/app/ecg/logs/old.log", Path.Combine(AppState.DataDirectory, "old.log"));
+        Assert.False(File.Exists(Path.Combine(AppState.DataDirectory, "old.log")));
     }
 
     [Fact]

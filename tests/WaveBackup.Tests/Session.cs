@@ -66,6 +66,11 @@ internal static class Session {
             System.Threading.Thread.Sleep(100);
     }
 
+    //A device that stops answering: the stand-in ends, and the port stays open.
+    public static void SilenceDevice() {
+        Process.Start("bash", "-c \"kill $(tail -n 1 " + Pids + ")\"").WaitForExit();
+    }
+
     private static void Copy(string from, string to) {
         Directory.CreateDirectory(to);
         foreach(string file in Directory.GetFiles(from))
