@@ -38,7 +38,7 @@ internal sealed partial class AboutDialog {
         this.tableLayoutPanel.Controls.Add(this.okButton, 1, 5);
         //Logo.
         this.logoPictureBox.Dock = DockStyle.Fill;
-        this.logoPictureBox.Image = ResourceStrings.GetIconTertiary();
+        this.logoPictureBox.Image = ResourceStrings.GetAboutLogo();
         this.tableLayoutPanel.SetRowSpan(this.logoPictureBox, 6);
         this.logoPictureBox.SizeMode = PictureBoxSizeMode.StretchImage;
         this.logoPictureBox.TabStop = false;

@@ -650,7 +650,7 @@ public sealed class MainForm : Form
         // 
         // btn_search
         // 
-        this.btn_search.BackgroundImage = (System.Drawing.Image)ResourceStrings.GetIconSecondary();
+        this.btn_search.BackgroundImage = ResourceStrings.GetSearchImage();
         this.btn_search.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Zoom;
         this.btn_search.FlatAppearance.BorderSize = 0;
         this.btn_search.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
@@ -1129,7 +1129,7 @@ public sealed class MainForm : Form
         this.btn_identify.BackgroundImageLayout = System.Windows.Forms.ImageLayout.None;
         this.btn_identify.FlatAppearance.BorderSize = 0;
         this.btn_identify.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-        this.btn_identify.Image = (System.Drawing.Image)ResourceStrings.GetIconPrimary();
+        this.btn_identify.Image = ResourceStrings.GetRefreshPortsImage();
         this.btn_identify.Location = new System.Drawing.Point(104, 41);
         this.btn_identify.Name = "btn_identify";
         this.btn_identify.Size = new System.Drawing.Size(21, 21);

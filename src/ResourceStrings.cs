@@ -55,7 +55,7 @@ internal sealed class ResourceStrings {
 	/// <summary>
 	///    Looks up a localized resource of type System.Drawing.Bitmap.
 	/// </summary>
-	internal static System.Drawing.Bitmap GetIconPrimary() {
+	internal static System.Drawing.Bitmap GetRefreshPortsImage() {
 		// The cast throws if the resource is missing or is not a Bitmap.
 		object obj = GetResourceManager().GetObject(StringResources.GetString(673680408), resourceCulture);
 		return ((System.Drawing.Bitmap)(obj));
@@ -64,7 +64,7 @@ internal sealed class ResourceStrings {
 	/// <summary>
 	///    Looks up a localized resource of type System.Drawing.Bitmap.
 	/// </summary>
-	internal static System.Drawing.Bitmap GetIconSecondary() {
+	internal static System.Drawing.Bitmap GetSearchImage() {
 		object obj = GetResourceManager().GetObject(StringResources.GetString(673680881), resourceCulture);
 		return ((System.Drawing.Bitmap)(obj));
 	}
@@ -72,7 +72,7 @@ internal sealed class ResourceStrings {
 	/// <summary>
 	///    Looks up a localized resource of type System.Drawing.Bitmap.
 	/// </summary>
-	internal static System.Drawing.Bitmap GetIconTertiary() {
+	internal static System.Drawing.Bitmap GetAboutLogo() {
 		object obj = GetResourceManager().GetObject(StringResources.GetString(673680838), resourceCulture);
 		return ((System.Drawing.Bitmap)(obj));
 	}
