@@ -109,9 +109,9 @@ public sealed class MainForm : Form
     private System.Windows.Forms.ToolStripMenuItem cms_ex_tvw_exclusion_unignore;
     private System.Windows.Forms.ToolStripMenuItem cms_ex_filecontext_md5;
     private System.Windows.Forms.ToolStripMenuItem tms_fileexplorer;
-    private SerialPort write_comport;
-    private DateTime json_file2watch_lastmodified;
-    private string json_file2watch_filename;
+    private SerialPort events_comport;
+    private DateTime file2watch_lastmodified;
+    private string file2watch_filename;
 
     /// <summary>
     /// Set in the constructor so other code can reach the single open window.
@@ -122,12 +122,12 @@ public sealed class MainForm : Form
     /// Client for listing, downloading and uploading; onDisconnect replaces it with a new one, to
     /// which cb_comport_SelectedIndexChanged adds the message handler.
     /// </summary>
-    private DeviceClient wc = new DeviceClient();
+    private DeviceClient client = new DeviceClient();
 
     /// <summary>
     /// Shared transfer queue that txfer and txfer_upload drain; both clear it when they finish.
     /// </summary>
-    private List<CopyJob> json = new List<CopyJob>();
+    private List<CopyJob> copy_jobs = new List<CopyJob>();
 
 
     /// <summary>
@@ -151,7 +151,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Progress window for the running transfer; null whenever no transfer is open.
     /// </summary>
-    private static CopyProgressForm json_pb = null;
+    private static CopyProgressForm copy_progress = null;
 
     /// <summary>
     /// Set only by Ctrl+double-click on the backup folder label; it changes how the identify prompt
@@ -1237,7 +1237,7 @@ public sealed class MainForm : Form
         // The connection is nulled so the next port selection builds a new one; the new client has
         // no connection to use until then.
         DeviceClient.Connection = null;
-        wc = new DeviceClient();
+        client = new DeviceClient();
 
         AppState.Log("Disconnect called from main window exit");
 
@@ -1359,11 +1359,11 @@ public sealed class MainForm : Form
     /// </summary>
     private void deviceOff(bool connected)
     {
-        if (json_pb != null && !json_pb.IsDisposed)
+        if (copy_progress != null && !copy_progress.IsDisposed)
         {
-            json_pb.Close();
+            copy_progress.Close();
         }
-        json_pb = null;
+        copy_progress = null;
         lbx_blackbook.Items.Clear();
         tvw_filesystem.Nodes.Clear();
         lv_files.Items.Clear();
@@ -1432,11 +1432,11 @@ public sealed class MainForm : Form
                 DeviceClient.Connection = new SerialConnection();
                 DeviceClient.Connection.SetDataReceivedHandler(new SerialConnection.DataReceivedHandler(onSerialData));
                 DeviceClient.Connection.SetDisconnectHandler(new EventHandler(onDisconnect));
-                if (wc == null)
+                if (client == null)
                 {
-                    wc = new DeviceClient();
+                    client = new DeviceClient();
                 }
-                wc.AddMessageHandler(new DeviceClient.MessageHandler(onDeviceMessage));
+                client.AddMessageHandler(new DeviceClient.MessageHandler(onDeviceMessage));
             }
 
             AppState.Log("Connecting using plugin interface: " + cb_comport.Text);
@@ -1625,7 +1625,7 @@ public sealed class MainForm : Form
         // Example payload: "IPush,123,MyApp - 4096", where 4096 is the local folder size in bytes.
         string payload = string.Concat("IPush,123,", folderName, " - ", size);
         // Frame format: '<', the length encoded by IntToChars, '>', then the payload and CR.
-        string frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
+        string frame = "<" + client.IntToChars(payload.Length) + ">" + payload + "\r";
         string response = SendCommand(frame, -1);
         // No answer in time: nothing is pushed.
         if (response == null)
@@ -1650,26 +1650,26 @@ public sealed class MainForm : Form
         }
         // The remote folder is deleted first so no files from an older install stay behind.
         string remoteFolder = "/app/" + folderName;
-        wc.DeleteRemote(remoteFolder);
+        client.DeleteRemote(remoteFolder);
         CopyDirectoryTree(localPath, remoteFolder);
         // The link is reconnected before the I-commands are sent.
         DeviceClient.Connection.Disconnect();
         DeviceClient.Connection.Connect("usbreconnect");
 
         payload = "IRefresh";
-        frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
+        frame = "<" + client.IntToChars(payload.Length) + ">" + payload + "\r";
         SendCommand(frame, -1);
 
         payload = "IInstall," + folderName + ",1";
-        frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
+        frame = "<" + client.IntToChars(payload.Length) + ">" + payload + "\r";
         SendCommand(frame, -1);
 
         payload = "IStart," + folderName;
-        frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
+        frame = "<" + client.IntToChars(payload.Length) + ">" + payload + "\r";
         SendCommand(frame, -1);
 
         payload = "IDone,1";
-        frame = "<" + wc.IntToChars(payload.Length) + ">" + payload + "\r";
+        frame = "<" + client.IntToChars(payload.Length) + ">" + payload + "\r";
         SendCommand(frame, -1);
     }
 
@@ -1683,7 +1683,7 @@ public sealed class MainForm : Form
         foreach (string subdir in Directory.GetDirectories(dir))
         {
             remoteDir = str + "/" + Path.GetFileName(subdir);
-            wc.DeleteRemote(remoteDir);
+            client.DeleteRemote(remoteDir);
         }
         foreach (string subdir in Directory.GetDirectories(dir))
         {
@@ -1691,7 +1691,7 @@ public sealed class MainForm : Form
         }
         foreach (string file in Directory.GetFiles(dir))
         {
-            wc.UploadFile(file, str, null);
+            client.UploadFile(file, str, null);
         }
     }
 
@@ -1733,13 +1733,13 @@ public sealed class MainForm : Form
         Cursor = Cursors.WaitCursor;
         List<BackupEntry> entries = new List<BackupEntry>();
         SetStatusText("Reading application list");
-        BackupEntry appRoot = wc.ListDirectory("/app/", 0, -1, false);
+        BackupEntry appRoot = client.ListDirectory("/app/", 0, -1, false);
         if (appRoot != null)
         {
             entries.AddRange(appRoot.GetChildren());
         }
         SetStatusText("Reading user application list");
-        BackupEntry userRoot = wc.ListDirectory("/app/user/", 0, -1, false);
+        BackupEntry userRoot = client.ListDirectory("/app/user/", 0, -1, false);
         if (userRoot != null)
         {
             entries.AddRange(userRoot.GetChildren());
@@ -1794,7 +1794,7 @@ public sealed class MainForm : Form
                     BackupEntry xmlEntry = new BackupEntry();
                     xmlEntry.SetPath(remotePath + "/" + entry.GetName() + "/config");
                     xmlEntry.SetName("UltraApp.xml");
-                    bool downloaded = wc.DownloadEntry(xmlEntry, AppState.DataDirectory + @"\_UltraApp.xml", json_pb, -1);
+                    bool downloaded = client.DownloadEntry(xmlEntry, AppState.DataDirectory + @"\_UltraApp.xml", copy_progress, -1);
                     if (downloaded)
                     {
                         profile = ProfileStore.LoadProfileFromFile(AppState.DataDirectory + @"\_UltraApp.xml", entry.GetName());
@@ -1923,7 +1923,7 @@ public sealed class MainForm : Form
         // same name.
         string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
         Directory.CreateDirectory(Application.StartupPath + @"\exports\");
-        json.Clear();
+        copy_jobs.Clear();
 
         foreach (ListViewItem item in lv_files.CheckedItems)
         {
@@ -1961,7 +1961,7 @@ public sealed class MainForm : Form
                     BackupEntry xmlEntry = new BackupEntry();
                     xmlEntry.SetPath(remoteRoot + "/config");
                     xmlEntry.SetName("UltraApp.xml");
-                    wc.DownloadEntry(xmlEntry, AppState.BackupDirectory + @"\" + appName + @"\_UltraApp.xml", json_pb, -1);
+                    client.DownloadEntry(xmlEntry, AppState.BackupDirectory + @"\" + appName + @"\_UltraApp.xml", copy_progress, -1);
                 }
                 if (profile == null)
                 {
@@ -1990,7 +1990,7 @@ public sealed class MainForm : Form
                         // the item is skipped.
                         for (int attempt = 0; listing == null && attempt < 3; attempt++)
                         {
-                            listing = wc.ListDirectory(remoteFolder, 65536, -1, false);
+                            listing = client.ListDirectory(remoteFolder, 65536, -1, false);
                         }
                         if (listing != null && listing.GetChildren() != null)
                         {
@@ -2031,7 +2031,7 @@ public sealed class MainForm : Form
                             CopyJob job = new CopyJob();
                             job.SourceNode = match;
                             job.DestinationPath = localFolder + @"\" + logItem.GetKey();
-                            json.Add(job);
+                            copy_jobs.Add(job);
                         }
                     }
                     else
@@ -2045,14 +2045,14 @@ public sealed class MainForm : Form
                                     CopyJob job = new CopyJob();
                                     job.SourceNode = child;
                                     job.DestinationPath = localFolder + @"\" + child.GetName();
-                                    json.Add(job);
+                                    copy_jobs.Add(job);
                                 }
                                 else
                                 {
                                     CopyJob[] jobs = CreateArray(child, localFolder + @"\" + child.GetName());
                                     if (jobs != null)
                                     {
-                                        json.AddRange(jobs);
+                                        copy_jobs.AddRange(jobs);
                                     }
                                 }
                             }
@@ -2163,7 +2163,7 @@ public sealed class MainForm : Form
         disconnect(false);
 
         bool excludeCard = Settings.Default.ExplorerExcludeMemoryCard;
-        BackupEntry root = wc.ListDirectory("/", depth, -1, excludeCard);
+        BackupEntry root = client.ListDirectory("/", depth, -1, excludeCard);
 
         if (root == null)
         {
@@ -2347,7 +2347,7 @@ public sealed class MainForm : Form
         {
             node.Nodes.Clear();
             DateTime start = DateTime.Now;
-            BackupEntry listing = wc.ListDirectory(entry.GetPath() + "/" + entry.GetName(), (int)nud_pdepth.Value, -1, false);
+            BackupEntry listing = client.ListDirectory(entry.GetPath() + "/" + entry.GetName(), (int)nud_pdepth.Value, -1, false);
             if (listing != null)
             {
                 DateTime stop = DateTime.Now;
@@ -2380,7 +2380,7 @@ public sealed class MainForm : Form
                 SetStatusText("Idle");
                 return;
             }
-            if (!wc.DownloadEntry(entry, localFile, json_pb, -1))
+            if (!client.DownloadEntry(entry, localFile, copy_progress, -1))
             {
                 MessageBox.Show("Failed to transfer file. Please try again.", Application.ProductName);
                 disconnect(true);
@@ -2394,11 +2394,11 @@ public sealed class MainForm : Form
             try
             {
                 viewer.Start();
-                json_file2watch_filename = localFile;
-                FileInfo info = new FileInfo(json_file2watch_filename);
+                file2watch_filename = localFile;
+                FileInfo info = new FileInfo(file2watch_filename);
                 // The write time is recorded so onProcessExit can tell whether the viewer changed
                 // the file.
-                json_file2watch_lastmodified = info.LastWriteTime;
+                file2watch_lastmodified = info.LastWriteTime;
             }
             catch (System.Exception ex)
             {
@@ -2414,10 +2414,10 @@ public sealed class MainForm : Form
 
     private void onProcessExit(object sender, EventArgs e)
     {
-        if (File.Exists(json_file2watch_filename))
+        if (File.Exists(file2watch_filename))
         {
-            FileInfo info = new FileInfo(json_file2watch_filename);
-            if (info.LastWriteTime != json_file2watch_lastmodified)
+            FileInfo info = new FileInfo(file2watch_filename);
+            if (info.LastWriteTime != file2watch_lastmodified)
             {
                 Console.WriteLine("file reloaded");
             }
@@ -2450,7 +2450,7 @@ public sealed class MainForm : Form
                 return;
             }
             disconnect(false);
-            bool transferred = wc.DownloadEntry(entry, saveDialog.FileName, json_pb, -1);
+            bool transferred = client.DownloadEntry(entry, saveDialog.FileName, copy_progress, -1);
             if (!transferred)
             {
                 MessageBox.Show("Failed to transfer file. Please try again.", Application.ProductName);
@@ -2471,7 +2471,7 @@ public sealed class MainForm : Form
                 CopyJob[] jobs = IsWithinFolder(folderDialog.SelectedPath, targetFolder) ? CreateArray(entry, targetFolder) : null;
                 if (jobs != null)
                 {
-                    json.AddRange(jobs);
+                    copy_jobs.AddRange(jobs);
                 }
                 if (!DeviceClient.Cancelled)
                 {
@@ -2479,7 +2479,7 @@ public sealed class MainForm : Form
                 }
             }
         }
-        json.Clear();
+        copy_jobs.Clear();
         DeviceClient.Cancelled = false;
         disconnect(true);
     }
@@ -2555,9 +2555,9 @@ public sealed class MainForm : Form
             return;
         }
         BackupEntry entry = node.Tag as BackupEntry;
-        cms_explorer_fileremove.Enabled = entry.GetKind() == EntryType.Directory && wc.CheckPermission(AccessLevel.Delete, entry, null);
-        cms_ex_tvw_addultra.Visible = wc.CheckPermission(AccessLevel.Admin, entry, null);
-        tms_fileexplorer.Visible = wc.CheckPermission(AccessLevel.Write, entry, null) && entry.GetKind() == EntryType.Directory;
+        cms_explorer_fileremove.Enabled = entry.GetKind() == EntryType.Directory && client.CheckPermission(AccessLevel.Delete, entry, null);
+        cms_ex_tvw_addultra.Visible = client.CheckPermission(AccessLevel.Admin, entry, null);
+        tms_fileexplorer.Visible = client.CheckPermission(AccessLevel.Write, entry, null) && entry.GetKind() == EntryType.Directory;
         bool ignored = DeviceClient.History.Contains(entry.GetFullPath());
         cms_ex_tvw_exclusion_ignore.Visible = !ignored;
         cms_ex_tvw_exclusion_unignore.Visible = ignored;
@@ -2590,7 +2590,7 @@ public sealed class MainForm : Form
         node.Nodes.Clear();
         btn_cancel.Enabled = true;
         DateTime start = DateTime.Now;
-        BackupEntry listing = wc.ListDirectory(entry.GetPath() + "/" + entry.GetName(), 65536, -1, Settings.Default.ExplorerExcludeMemoryCard);
+        BackupEntry listing = client.ListDirectory(entry.GetPath() + "/" + entry.GetName(), 65536, -1, Settings.Default.ExplorerExcludeMemoryCard);
         if (listing == null)
         {
             return false;
@@ -2618,7 +2618,7 @@ public sealed class MainForm : Form
             return;
         }
         disconnect(false);
-        wc.DeleteRemote((node.Tag as BackupEntry).GetFullPath());
+        client.DeleteRemote((node.Tag as BackupEntry).GetFullPath());
         treenode_opendir(node.Parent);
         DeviceClient.Cancelled = false;
         disconnect(true);
@@ -2691,15 +2691,15 @@ public sealed class MainForm : Form
     private void txfer()
     {
         SetStatusText("Transfering files...");
-        json_pb = new CopyProgressForm();
+        copy_progress = new CopyProgressForm();
         long totalSize = 0L;
-        foreach (CopyJob job in json)
+        foreach (CopyJob job in copy_jobs)
         {
             totalSize += job.SourceNode.GetSize();
         }
-        json_pb.StartOperation(json.Count, totalSize);
-        json_pb.Show(this);
-        foreach (CopyJob job in json)
+        copy_progress.StartOperation(copy_jobs.Count, totalSize);
+        copy_progress.Show(this);
+        foreach (CopyJob job in copy_jobs)
         {
             AppState.Log("Transfering " + job.SourceNode);
             if (job.SourceNode == null)
@@ -2724,9 +2724,9 @@ public sealed class MainForm : Form
                 continue;
             }
 
-            if (json_pb != null)
+            if (copy_progress != null)
             {
-                json_pb.StartFile(job.SourceNode.GetFullPath(), job.SourceNode.GetSize());
+                copy_progress.StartFile(job.SourceNode.GetFullPath(), job.SourceNode.GetSize());
             }
             bool transferred = false;
             int attempts = 0;
@@ -2737,9 +2737,9 @@ public sealed class MainForm : Form
                 {
                     Directory.CreateDirectory(job.DestinationPath);
                 }
-                if (json_pb != null)
+                if (copy_progress != null)
                 {
-                    json_pb.CompleteFile();
+                    copy_progress.CompleteFile();
                 }
                 continue;
             }
@@ -2747,7 +2747,7 @@ public sealed class MainForm : Form
             {
                 try
                 {
-                    transferred = wc.DownloadEntry(job.SourceNode, job.DestinationPath, json_pb, -1);
+                    transferred = client.DownloadEntry(job.SourceNode, job.DestinationPath, copy_progress, -1);
                 }
                 catch (System.Exception ex)
                 {
@@ -2757,9 +2757,9 @@ public sealed class MainForm : Form
                 if (!transferred)
                 {
                     AppState.Log("Failed to transfer file");
-                    if (json_pb != null)
+                    if (copy_progress != null)
                     {
-                        json_pb.ResetFileProgress();
+                        copy_progress.ResetFileProgress();
                     }
                     attempts++;
                 }
@@ -2771,9 +2771,9 @@ public sealed class MainForm : Form
                     {
                         AppState.Log("Not the right file size");
                         transferred = false;
-                        if (json_pb != null)
+                        if (copy_progress != null)
                         {
-                            json_pb.ResetFileProgress();
+                            copy_progress.ResetFileProgress();
                         }
                         attempts++;
                     }
@@ -2788,9 +2788,9 @@ public sealed class MainForm : Form
             {
                 AppState.Log("Transfer verified to file", LogSeverity.Verbose);
             }
-            if (json_pb != null)
+            if (copy_progress != null)
             {
-                json_pb.CompleteFile();
+                copy_progress.CompleteFile();
             }
             if (DeviceClient.Cancelled)
             {
@@ -2799,12 +2799,12 @@ public sealed class MainForm : Form
         }
         SetStatusText("Idle");
         AppState.Log("close out progress");
-        json.Clear();
-        if (json_pb != null)
+        copy_jobs.Clear();
+        if (copy_progress != null)
         {
-            json_pb.Close();
-            json_pb.Dispose();
-            json_pb = null;
+            copy_progress.Close();
+            copy_progress.Dispose();
+            copy_progress = null;
         }
         DeviceClient.Cancelled = false;
     }
@@ -2825,18 +2825,18 @@ public sealed class MainForm : Form
     /// </summary>
     private void cb_port_2_SelectedIndexChanged(object sender, EventArgs e)
     {
-        if (write_comport != null)
+        if (events_comport != null)
         {
-            if (write_comport.IsOpen)
+            if (events_comport.IsOpen)
             {
-                write_comport.Close();
+                events_comport.Close();
             }
-            write_comport = null;
+            events_comport = null;
         }
-        write_comport = new SerialPort(cb_comports.Text);
-        write_comport.DataReceived += ResponseEvent;
-        write_comport.Open();
-        write_comport.WriteLine("IGetEvents");
+        events_comport = new SerialPort(cb_comports.Text);
+        events_comport.DataReceived += ResponseEvent;
+        events_comport.Open();
+        events_comport.WriteLine("IGetEvents");
     }
 
     /// <summary>
@@ -2844,7 +2844,7 @@ public sealed class MainForm : Form
     /// </summary>
     private void ResponseEvent(object sender, SerialDataReceivedEventArgs e)
     {
-        string response = write_comport.ReadExisting();
+        string response = events_comport.ReadExisting();
         TextBox box = tbx_binfile;
         box.BeginInvoke(new MethodInvoker(delegate { box.Text = box.Text + response + "\n"; }));
     }
@@ -2929,7 +2929,7 @@ public sealed class MainForm : Form
             nodetarget.Expand();
             nodetarget.EnsureVisible();
         }
-        if (wc.CheckPermission(AccessLevel.Write, target, null))
+        if (client.CheckPermission(AccessLevel.Write, target, null))
         {
             e.Effect = DragDropEffects.Copy;
             return;
@@ -3015,7 +3015,7 @@ public sealed class MainForm : Form
             upload.SetKind(EntryType.File);
             job.SourceNode = upload;
             job.DestinationPath = localFile;
-            json.Add(job);
+            copy_jobs.Add(job);
         }
         disconnect(false);
         txfer_upload();
@@ -3032,15 +3032,15 @@ public sealed class MainForm : Form
     private void txfer_upload()
     {
         SetStatusText("Uploading files...");
-        json_pb = new CopyProgressForm();
+        copy_progress = new CopyProgressForm();
         long totalSize = 0L;
-        foreach (CopyJob job in json)
+        foreach (CopyJob job in copy_jobs)
         {
             totalSize += job.SourceNode.GetSize();
         }
-        json_pb.StartOperation(json.Count, totalSize);
-        json_pb.Show(this);
-        foreach (CopyJob job in json)
+        copy_progress.StartOperation(copy_jobs.Count, totalSize);
+        copy_progress.Show(this);
+        foreach (CopyJob job in copy_jobs)
         {
             AppState.Log("Transfering " + job.DestinationPath);
             if (job.SourceNode == null)
@@ -3048,9 +3048,9 @@ public sealed class MainForm : Form
                 AppState.Log("This shouldn't be happening");
                 continue;
             }
-            if (json_pb != null)
+            if (copy_progress != null)
             {
-                json_pb.StartFile(job.SourceNode.GetFullPath(), job.SourceNode.GetSize());
+                copy_progress.StartFile(job.SourceNode.GetFullPath(), job.SourceNode.GetSize());
             }
             bool transferred = false;
             int attempts = 0;
@@ -3058,7 +3058,7 @@ public sealed class MainForm : Form
             {
                 try
                 {
-                    transferred = wc.UploadFile(job.DestinationPath, job.SourceNode.GetPath(), json_pb);
+                    transferred = client.UploadFile(job.DestinationPath, job.SourceNode.GetPath(), copy_progress);
                 }
                 catch (System.Exception ex)
                 {
@@ -3068,9 +3068,9 @@ public sealed class MainForm : Form
                 if (!transferred)
                 {
                     AppState.Log("Failed to upload file");
-                    if (json_pb != null)
+                    if (copy_progress != null)
                     {
-                        json_pb.ResetFileProgress();
+                        copy_progress.ResetFileProgress();
                     }
                     attempts++;
                 }
@@ -3081,9 +3081,9 @@ public sealed class MainForm : Form
                     {
                         AppState.Log("Not the right file size");
                         transferred = false;
-                        if (json_pb != null)
+                        if (copy_progress != null)
                         {
-                            json_pb.ResetFileProgress();
+                            copy_progress.ResetFileProgress();
                         }
                         attempts++;
                     }
@@ -3098,9 +3098,9 @@ public sealed class MainForm : Form
             {
                 AppState.Log("Upload verified", LogSeverity.Verbose);
             }
-            if (json_pb != null)
+            if (copy_progress != null)
             {
-                json_pb.CompleteFile();
+                copy_progress.CompleteFile();
             }
             if (DeviceClient.Cancelled)
             {
@@ -3109,12 +3109,12 @@ public sealed class MainForm : Form
         }
         SetStatusText("Idle");
         AppState.Log("close out progress");
-        json.Clear();
-        if (json_pb != null)
+        copy_jobs.Clear();
+        if (copy_progress != null)
         {
-            json_pb.Close();
-            json_pb.Dispose();
-            json_pb = null;
+            copy_progress.Close();
+            copy_progress.Dispose();
+            copy_progress = null;
         }
         DeviceClient.Cancelled = false;
     }

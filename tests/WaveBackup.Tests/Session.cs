@@ -100,7 +100,7 @@ internal static class Session {
         object job = Activator.CreateInstance(jobType);
         jobType.GetField("SourceNode").SetValue(job, source);
         jobType.GetField("DestinationPath").SetValue(job, destination);
-        object queue = typeof(MainForm).GetField("json", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        object queue = typeof(MainForm).GetField("copy_jobs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         queue.GetType().GetMethod("Add").Invoke(queue, new[] { job });
     }
 
