@@ -477,7 +477,7 @@ public sealed class MainForm : Form
         this.lv_files.UseCompatibleStateImageBehavior = false;
         this.lv_files.View = System.Windows.Forms.View.Details;
         this.lv_files.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.lv_files_ColumnClick);
-        this.lv_files.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.lv_dirs_KeyPress);
+        this.lv_files.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.lv_files_KeyPress);
         // 
         // generic_columnheader
         // 
@@ -710,7 +710,7 @@ public sealed class MainForm : Form
         this.tvw_filesystem.TabIndex = 0;
         this.tvw_filesystem.NodeMouseDoubleClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.tvw_filesystem_NodeMouseDoubleClick);
         this.tvw_filesystem.DragDrop += new System.Windows.Forms.DragEventHandler(this.tvw_filesystem_DragDrop);
-        this.tvw_filesystem.DragEnter += new System.Windows.Forms.DragEventHandler(this.tvw_filesystem_Module_DragEnter);
+        this.tvw_filesystem.DragEnter += new System.Windows.Forms.DragEventHandler(this.tvw_filesystem_DragEnter);
         this.tvw_filesystem.MouseDown += new System.Windows.Forms.MouseEventHandler(this.tvw_filesystem_MouseDown);
         // 
         // cms_ex_tvw
@@ -1357,7 +1357,7 @@ public sealed class MainForm : Form
     /// Resets the window to the no-device state. It closes any open progress window and clears the
     /// identity box, tree and application list.
     /// </summary>
-    private void deviceOff(bool connected)
+    private void deviceOff(bool refreshPorts)
     {
         if (copy_progress != null && !copy_progress.IsDisposed)
         {
@@ -1367,21 +1367,20 @@ public sealed class MainForm : Form
         lbx_blackbook.Items.Clear();
         tvw_filesystem.Nodes.Clear();
         lv_files.Items.Clear();
-        disconnect(true);
+        setControlsEnabled(true);
 
         DeviceClient.Mode = ConnectionMode.None;
         // Port selection passes false so the combo box it is handling is not cleared under it.
-        if (connected == true)
+        if (refreshPorts == true)
         {
             RefreshPortList();
         }
     }
 
     /// <summary>
-    /// Despite its name, this only switches the UI between busy (false) and ready (true); it does
-    /// not close the port.
+    /// Switches the UI between busy (false) and ready (true); it does not close the port.
     /// </summary>
-    private void disconnect(bool enabled)
+    private void setControlsEnabled(bool enabled)
     {
         if (enabled == false)
         {
@@ -1419,7 +1418,7 @@ public sealed class MainForm : Form
     {
         deviceOff(false);
         string ret = string.Empty;
-        disconnect(false);
+        setControlsEnabled(false);
         DeviceClient.Mode = ConnectionMode.None;
         string[] parts;
 
@@ -1473,7 +1472,7 @@ public sealed class MainForm : Form
         catch (System.Exception ex)
         {
             AppState.LogException(cb_comport.Text, ex);
-            disconnect(true);
+            setControlsEnabled(true);
             MessageBox.Show("Failed to connect to device via " + cb_comport.Text + ".", Application.ProductName);
             return;
         }
@@ -1482,7 +1481,7 @@ public sealed class MainForm : Form
         // message.
         if (ret == null)
         {
-            disconnect(true);
+            setControlsEnabled(true);
             return;
         }
 
@@ -1494,7 +1493,7 @@ public sealed class MainForm : Form
         // continues; any other answer aborts the connection.
         if (DeviceClient.Mode == ConnectionMode.None && !is_allow_auto_connect && MessageBox.Show("Do not use - for Contoso Medical internal support only. Device " + parts[1] + " failed to respond to IVersion. Your device may be misconfigured. Please contact Contoso Medical DevOps for assistance, or accept to proceed with testing (not supported)", Application.ProductName, MessageBoxButtons.YesNoCancel) != System.Windows.Forms.DialogResult.Yes)
         {
-            disconnect(true);
+            setControlsEnabled(true);
             return;
         }
         if (DeviceClient.Mode == ConnectionMode.Basic)
@@ -1567,7 +1566,7 @@ public sealed class MainForm : Form
             LoadTree(0);
         }
 
-        disconnect(true);
+        setControlsEnabled(true);
     }
 
     /// <summary>
@@ -1902,9 +1901,9 @@ public sealed class MainForm : Form
 
     private void btn_dumpall_Click(object sender, EventArgs e)
     {
-        disconnect(false);
+        setControlsEnabled(false);
         RefreshBackupList();
-        disconnect(true);
+        setControlsEnabled(true);
     }
 
     /// <summary>
@@ -1917,7 +1916,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        disconnect(false);
+        setControlsEnabled(false);
         string backupRoot = AppState.BackupDirectory;
         // One timestamp for the whole run, so every application's folder from this run has the
         // same name.
@@ -2049,7 +2048,7 @@ public sealed class MainForm : Form
                                 }
                                 else
                                 {
-                                    CopyJob[] jobs = CreateArray(child, localFolder + @"\" + child.GetName());
+                                    CopyJob[] jobs = CreateCopyJobs(child, localFolder + @"\" + child.GetName());
                                     if (jobs != null)
                                     {
                                         copy_jobs.AddRange(jobs);
@@ -2066,7 +2065,7 @@ public sealed class MainForm : Form
         BringToFront();
         Application.DoEvents();
         RefreshBackupList();
-        disconnect(true);
+        setControlsEnabled(true);
     }
 
     /// <summary>
@@ -2160,14 +2159,14 @@ public sealed class MainForm : Form
     /// </summary>
     public void LoadTree(int depth)
     {
-        disconnect(false);
+        setControlsEnabled(false);
 
         bool excludeCard = Settings.Default.ExplorerExcludeMemoryCard;
         BackupEntry root = client.ListDirectory("/", depth, -1, excludeCard);
 
         if (root == null)
         {
-            disconnect(true);
+            setControlsEnabled(true);
             return;
         }
 
@@ -2176,11 +2175,11 @@ public sealed class MainForm : Form
         tvw_filesystem.Nodes.Clear();
         TreeNode rootnode = tvw_filesystem.Nodes.Add("/");
         rootnode.Tag = root;
-        rootfolder_touch(rootnode, root);
+        treenode_addchildren(rootnode, root);
         rootnode.Expand();
         tvw_filesystem.EndUpdate();
 
-        disconnect(true);
+        setControlsEnabled(true);
         SetStatusText("Idle");
     }
 
@@ -2188,7 +2187,7 @@ public sealed class MainForm : Form
     /// Adds one tree node per child, recursing into directories. Paths that start with an exclusion
     /// prefix are greyed out.
     /// </summary>
-    private void rootfolder_touch(TreeNode node, BackupEntry entry)
+    private void treenode_addchildren(TreeNode node, BackupEntry entry)
     {
         if (entry == null || entry.GetChildren() == null)
         {
@@ -2249,7 +2248,7 @@ public sealed class MainForm : Form
                     sizeText = "\t\t" + (child.GetSize() / 1024L).ToString() + "k bytes";
                 }
                 childNode.Text = childNode.Text + sizeText;
-                childNode.ImageKey = mq(child.GetName());
+                childNode.ImageKey = treenode_imagekey(child.GetName());
                 childNode.SelectedImageKey = childNode.ImageKey;
             }
             if (child.GetKind() == EntryType.Directory)
@@ -2267,7 +2266,7 @@ public sealed class MainForm : Form
                     }
                     childNode.Text = childNode.Text + sizeText;
                 }
-                rootfolder_touch(childNode, child);
+                treenode_addchildren(childNode, child);
             }
         }
     }
@@ -2275,7 +2274,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Maps a file extension to an image key in ximageList; unknown extensions use "File".
     /// </summary>
-    private string mq(string filename)
+    private string treenode_imagekey(string filename)
     {
         string extension = Path.GetExtension(filename).ToLower().TrimStart(new char[] { '.' });
         switch (extension)
@@ -2290,7 +2289,7 @@ public sealed class MainForm : Form
         }
     }
 
-    private void lv_dirs_KeyPress(object sender, KeyPressEventArgs e)
+    private void lv_files_KeyPress(object sender, KeyPressEventArgs e)
     {
         // Character 3 is Ctrl+C; it copies the selected row's name.
         if (e.KeyChar == 3)
@@ -2310,10 +2309,10 @@ public sealed class MainForm : Form
         if (tabControl1.SelectedTab == tab_dataexplorer)
         {
             int depth = (int)nud_pdepth.Value;
-            disconnect(false);
+            setControlsEnabled(false);
             btn_cancel.Enabled = true;
             LoadTree(depth);
-            disconnect(true);
+            setControlsEnabled(true);
             btn_cancel.Enabled = false;
             DeviceClient.Cancelled = false;
         }
@@ -2322,10 +2321,10 @@ public sealed class MainForm : Form
     private void btn_dir_Click(object sender, EventArgs e)
     {
         btn_cancel.Enabled = true;
-        disconnect(false);
+        setControlsEnabled(false);
         // 65536 is used as an effectively unlimited depth for a full listing.
         LoadTree(65536);
-        disconnect(true);
+        setControlsEnabled(true);
         btn_cancel.Enabled = false;
         DeviceClient.Cancelled = false;
     }
@@ -2342,7 +2341,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        disconnect(false);
+        setControlsEnabled(false);
         if (entry.GetKind() == EntryType.Directory)
         {
             node.Nodes.Clear();
@@ -2360,7 +2359,7 @@ public sealed class MainForm : Form
                 AppState.Log("     files per sec: " + (count / stop.Subtract(start).TotalSeconds).ToString("0.00"));
             }
             tvw_filesystem.BeginUpdate();
-            rootfolder_touch(node, listing);
+            treenode_addchildren(node, listing);
             tvw_filesystem.EndUpdate();
             node.Expand();
             if (listing != null)
@@ -2376,14 +2375,14 @@ public sealed class MainForm : Form
             {
                 AppState.Log("Invalid file name: " + entry.GetName());
                 MessageBox.Show("Failed to transfer file. Please try again.", Application.ProductName);
-                disconnect(true);
+                setControlsEnabled(true);
                 SetStatusText("Idle");
                 return;
             }
             if (!client.DownloadEntry(entry, localFile, copy_progress, -1))
             {
                 MessageBox.Show("Failed to transfer file. Please try again.", Application.ProductName);
-                disconnect(true);
+                setControlsEnabled(true);
                 SetStatusText("Idle");
                 return;
             }
@@ -2407,7 +2406,7 @@ public sealed class MainForm : Form
                 File.Delete(localFile);
             }
         }
-        disconnect(true);
+        setControlsEnabled(true);
         SetStatusText("Idle");
         tvw_filesystem.Focus();
     }
@@ -2449,7 +2448,7 @@ public sealed class MainForm : Form
             {
                 return;
             }
-            disconnect(false);
+            setControlsEnabled(false);
             bool transferred = client.DownloadEntry(entry, saveDialog.FileName, copy_progress, -1);
             if (!transferred)
             {
@@ -2463,12 +2462,12 @@ public sealed class MainForm : Form
             {
                 return;
             }
-            disconnect(false);
+            setControlsEnabled(false);
             bool listed = treenode_opendir(node);
             if (listed && !DeviceClient.Cancelled)
             {
                 string targetFolder = folderDialog.SelectedPath + @"\" + entry.GetName();
-                CopyJob[] jobs = IsWithinFolder(folderDialog.SelectedPath, targetFolder) ? CreateArray(entry, targetFolder) : null;
+                CopyJob[] jobs = IsWithinFolder(folderDialog.SelectedPath, targetFolder) ? CreateCopyJobs(entry, targetFolder) : null;
                 if (jobs != null)
                 {
                     copy_jobs.AddRange(jobs);
@@ -2481,7 +2480,7 @@ public sealed class MainForm : Form
         }
         copy_jobs.Clear();
         DeviceClient.Cancelled = false;
-        disconnect(true);
+        setControlsEnabled(true);
     }
 
     /// <summary>
@@ -2489,7 +2488,7 @@ public sealed class MainForm : Form
     /// when files arrive. Returns null for non-directories, unlisted folders and skipped
     /// memory-card entries.
     /// </summary>
-    private CopyJob[] CreateArray(BackupEntry entry, string pathname)
+    private CopyJob[] CreateCopyJobs(BackupEntry entry, string pathname)
     {
         pathname = pathname.Replace("/", @"\");
         if (entry == null || entry.GetKind() != EntryType.Directory || entry.GetChildren() == null)
@@ -2523,7 +2522,7 @@ public sealed class MainForm : Form
                 folderJob.DestinationPath = pathname + @"\" + child.GetName();
                 folderJob.SourceNode = child;
                 jobs.Add(folderJob);
-                CopyJob[] subJobs = CreateArray(child, pathname + @"\" + child.GetName());
+                CopyJob[] subJobs = CreateCopyJobs(child, pathname + @"\" + child.GetName());
                 if (subJobs != null)
                 {
                     jobs.AddRange(subJobs);
@@ -2603,7 +2602,7 @@ public sealed class MainForm : Form
         AppState.Log("     files per sec: " + (count / stop.Subtract(start).TotalSeconds).ToString("0.00"));
         btn_cancel.Enabled = false;
         tvw_filesystem.BeginUpdate();
-        rootfolder_touch(node, listing);
+        treenode_addchildren(node, listing);
         tvw_filesystem.EndUpdate();
         node.Expand();
         entry.SetChildren(listing.GetChildren());
@@ -2617,11 +2616,11 @@ public sealed class MainForm : Form
         {
             return;
         }
-        disconnect(false);
+        setControlsEnabled(false);
         client.DeleteRemote((node.Tag as BackupEntry).GetFullPath());
         treenode_opendir(node.Parent);
         DeviceClient.Cancelled = false;
-        disconnect(true);
+        setControlsEnabled(true);
         SetStatusText("Idle");
     }
 
@@ -2894,7 +2893,7 @@ public sealed class MainForm : Form
     /// Drag-over selects and expands the target folder; for a file, its parent folder is used. A
     /// copy is allowed only where upload permission exists.
     /// </summary>
-    private void tvw_filesystem_Module_DragEnter(object sender, DragEventArgs e)
+    private void tvw_filesystem_DragEnter(object sender, DragEventArgs e)
     {
         if (tvw_filesystem.Nodes.Count == 0)
         {
@@ -3017,12 +3016,12 @@ public sealed class MainForm : Form
             job.DestinationPath = localFile;
             copy_jobs.Add(job);
         }
-        disconnect(false);
+        setControlsEnabled(false);
         txfer_upload();
         MessageBox.Show(this, "Upload process running in background. Upon compeletion there will be a notification.", Application.ProductName);
         BringToFront();
         Application.DoEvents();
-        disconnect(true);
+        setControlsEnabled(true);
     }
 
     /// <summary>
@@ -3128,5 +3127,5 @@ public sealed class MainForm : Form
         public string DestinationPath;
     }
 
-    public delegate void LogMessageHandler(string p0);
+    public delegate void LogMessageHandler(string text);
 }
