@@ -21,8 +21,8 @@ public sealed class BackupEntry {
     private System.DateTime modifiedTime;
     //SubFolders/files if it is a directory containing other directories or files.
     private List<BackupEntry> children;
-    //Selection indicator.
-    private bool isSelected;
+    //True when the whole content below a directory is listed.
+    private bool isComplete;
 
     //Constructor
     public BackupEntry() {
@@ -102,13 +102,13 @@ public sealed class BackupEntry {
     public void SetChildren(List<BackupEntry> value) {
         this.children = value;
     }
-    //Get true if selected.
-    public bool GetIsSelected() {
-        return this.isSelected;
+    //Get true if the whole content is listed.
+    public bool GetIsComplete() {
+        return this.isComplete;
     }
-    //Set true if selected.
-    public void SetIsSelected(bool value) {
-        this.isSelected = value;
+    //Set true if the whole content is listed.
+    public void SetIsComplete(bool value) {
+        this.isComplete = value;
     }
     //Get total size of the file or directory.
     public long GetTotalSize() {

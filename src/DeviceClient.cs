@@ -69,7 +69,7 @@ public sealed class DeviceClient
   internal static bool Unrestricted = false;
   public static ConnectionMode Mode = ConnectionMode.None;
 
-  public static List<string> History = new List<string>();
+  public static List<string> Exclusions = new List<string>();
 
 
   private int sleepCharIndex = 0;
@@ -199,7 +199,7 @@ public sealed class DeviceClient
 
     BackupEntry directory = new BackupEntry();
     directory.SetName( path );
-    directory.SetIsSelected( true );
+    directory.SetIsComplete( true );
     directory.SetKind( EntryType.Directory );
     directory.SetChildren( new List<BackupEntry>() );
     AppState.Log( StringResources.GetString( 673677791 ) + frames.Count + StringResources.GetString( 673677737 ), LogSeverity.Info );
@@ -262,10 +262,10 @@ public sealed class DeviceClient
             else if ( frame[ 12 ] == 0 || frame[ 12 ] == 2 )
             {
               entry.SetKind( EntryType.Directory );
-              entry.SetIsSelected( false );
-              // A directory entry starts unselected and also clears the parent's selection; the
-              // recursive pass below may set both again.
-              directory.SetIsSelected( false );
+              entry.SetIsComplete( false );
+              // A directory entry starts incomplete and also marks the parent incomplete; the
+              // recursive pass below may mark both complete again.
+              directory.SetIsComplete( false );
             }
             // The size uses only three bytes, little-endian, so it can be at most 16,777,215.
             entry.SetSize( ( frame[ 18 ] * 256 * 256 ) + ( frame[ 17 ] * 256 ) + frame[ 16 ] );
@@ -294,7 +294,7 @@ public sealed class DeviceClient
     AppState.Log( StringResources.GetString( 673677568 ), LogSeverity.Info );
     if ( depth > 0 && directory.GetChildren() != null && directory.GetChildren().Count > 0 )
     {
-      directory.SetIsSelected( true );
+      directory.SetIsComplete( true );
       AppState.Log( StringResources.GetString( 673677593 ), LogSeverity.Info );
       foreach ( BackupEntry child in directory.GetChildren() )
       {
@@ -306,9 +306,9 @@ public sealed class DeviceClient
           if ( listing != null )
           {
             child.SetChildren( listing.GetChildren() );
-            child.SetIsSelected( listing.GetIsSelected() );
-            if ( !listing.GetIsSelected() )
-              directory.SetIsSelected( false );
+            child.SetIsComplete( listing.GetIsComplete() );
+            if ( !listing.GetIsComplete() )
+              directory.SetIsComplete( false );
           }
         }
         // Cancel is checked after each child, so a subfolder already being listed finishes first.

@@ -7,12 +7,12 @@ public sealed partial class ListItemComparer {
         string left = CellText(x as ListViewItem);
         string right = CellText(y as ListViewItem);
         int result;
-        if(IncludeSubfolders) {
+        if(CompareAsNumbers) {
             long a, b;
             long.TryParse(left, out a);
             long.TryParse(right, out b);
             result = a.CompareTo(b);
-        } else if(CaseSensitive) {
+        } else if(CompareAsDates) {
             DateTime a, b;
             if(!DateTime.TryParse(left, out a))
                 a = DateTime.MinValue;
@@ -34,12 +34,12 @@ public sealed partial class ListItemComparer {
         }
     }
     //Compare as numbers.
-    public void sort_ftype(bool value) {
-        IncludeSubfolders = value;
+    public void sort_numeric(bool value) {
+        CompareAsNumbers = value;
     }
     //Compare as dates.
-    public void sort_stype(bool value) {
-        CaseSensitive = value;
+    public void sort_date(bool value) {
+        CompareAsDates = value;
     }
     private string CellText(ListViewItem item) {
         if(item == null || SortColumn >= item.SubItems.Count)

@@ -6,6 +6,6 @@ public sealed partial class ListItemComparer : IComparer {
     /// </summary>
     public int SortColumn;
     public bool SortAscending;
-    public bool IncludeSubfolders;
-    public bool CaseSensitive;
+    public bool CompareAsNumbers;
+    public bool CompareAsDates;
 }

@@ -1323,7 +1323,7 @@ public sealed class MainForm : Form
         if (File.Exists(AppState.AppDirectory + "blackbook.txt"))
         {
             string[] blackbook = File.ReadAllLines(AppState.AppDirectory + "blackbook.txt");
-            DeviceClient.History.AddRange(blackbook);
+            DeviceClient.Exclusions.AddRange(blackbook);
         }
 
         ProfileStore.LoadProfiles(AppState.AppDirectory + "ULTRA_App.xml");
@@ -2108,7 +2108,7 @@ public sealed class MainForm : Form
         {
             File.Delete(AppState.AppDirectory + "blackbook.txt");
         }
-        File.WriteAllLines(AppState.AppDirectory + "blackbook.txt", DeviceClient.History.ToArray());
+        File.WriteAllLines(AppState.AppDirectory + "blackbook.txt", DeviceClient.Exclusions.ToArray());
         AppState.CloseLog();
         Application.Exit();
     }
@@ -2212,7 +2212,7 @@ public sealed class MainForm : Form
             string note = string.Empty;
 
             bool hideexclusion = false;
-            foreach (string prefix in DeviceClient.History)
+            foreach (string prefix in DeviceClient.Exclusions)
             {
                 if (child.GetFullPath().StartsWith(prefix))
                 {
@@ -2226,7 +2226,7 @@ public sealed class MainForm : Form
                 childNode.ForeColor = Color.DarkGray;
                 // An exact match is an excluded item; a prefix match only means it lies inside an
                 // excluded folder.
-                if (DeviceClient.History.Contains(child.GetFullPath()))
+                if (DeviceClient.Exclusions.Contains(child.GetFullPath()))
                 {
                     note += " - Specifically excluded from DataExplorer";
                 }
@@ -2255,8 +2255,8 @@ public sealed class MainForm : Form
             {
                 childNode.ImageKey = "folder_opened.png";
                 childNode.SelectedImageKey = childNode.ImageKey;
-                // The total size is shown only for directories flagged as selected.
-                if (child.GetIsSelected())
+                // The total size is shown only for directories listed in full.
+                if (child.GetIsComplete())
                 {
                     long totalSize = child.GetTotalSize();
                     string sizeText = "\t\t" + totalSize + " bytes";
@@ -2557,7 +2557,7 @@ public sealed class MainForm : Form
         cms_explorer_fileremove.Enabled = entry.GetKind() == EntryType.Directory && client.CheckPermission(AccessLevel.Delete, entry, null);
         cms_ex_tvw_addultra.Visible = client.CheckPermission(AccessLevel.Admin, entry, null);
         tms_fileexplorer.Visible = client.CheckPermission(AccessLevel.Write, entry, null) && entry.GetKind() == EntryType.Directory;
-        bool ignored = DeviceClient.History.Contains(entry.GetFullPath());
+        bool ignored = DeviceClient.Exclusions.Contains(entry.GetFullPath());
         cms_ex_tvw_exclusion_ignore.Visible = !ignored;
         cms_ex_tvw_exclusion_unignore.Visible = ignored;
     }
@@ -2709,7 +2709,7 @@ public sealed class MainForm : Form
 
             bool excluded = false;
             // Items under an excluded prefix are skipped even if they were queued.
-            foreach (string prefix in DeviceClient.History)
+            foreach (string prefix in DeviceClient.Exclusions)
             {
                 if (job.SourceNode.GetFullPath().StartsWith(prefix))
                 {
@@ -2717,7 +2717,7 @@ public sealed class MainForm : Form
                     break;
                 }
             }
-            if (excluded || DeviceClient.History.Contains(job.SourceNode.GetFullPath()))
+            if (excluded || DeviceClient.Exclusions.Contains(job.SourceNode.GetFullPath()))
             {
                 AppState.Log("Skipping excluded file");
                 continue;
@@ -2872,15 +2872,15 @@ public sealed class MainForm : Form
         try
         {
             sorter.sort_column(e.Column);
-            sorter.sort_ftype(false);
-            sorter.sort_stype(false);
+            sorter.sort_numeric(false);
+            sorter.sort_date(false);
             if (e.Column == 6)
             {
-                sorter.sort_ftype(true);
+                sorter.sort_numeric(true);
             }
             if (e.Column == 7 || e.Column == 5 || e.Column == 4)
             {
-                sorter.sort_stype(true);
+                sorter.sort_date(true);
             }
             lv_files.Sort();
         }
@@ -2948,7 +2948,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        DeviceClient.History.Add(entry.GetFullPath());
+        DeviceClient.Exclusions.Add(entry.GetFullPath());
         AppState.Log(entry.GetFullPath() + " added to exclusion list");
     }
 
@@ -2964,7 +2964,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        DeviceClient.History.Remove(entry.GetFullPath());
+        DeviceClient.Exclusions.Remove(entry.GetFullPath());
         AppState.Log(entry.GetFullPath() + " removed from exclusion list");
     }
 

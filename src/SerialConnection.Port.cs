@@ -47,7 +47,7 @@ public sealed partial class SerialConnection {
     }
     //Called when the link fails.
     public void SetDisconnectHandler(EventHandler handler) {
-        this.statusHandler = handler;
+        this.disconnectHandler = handler;
     }
     public string SendCommand(string text, bool waitForReply, int timeout) {
         return this.Send(text, waitForReply, timeout);
@@ -79,10 +79,10 @@ public sealed partial class SerialConnection {
             this.Close();
             // Raised once, after the operation under way has ended on the closed port.
             SynchronizationContext context = SynchronizationContext.Current;
-            if(wasOpen && this.statusHandler != null && context != null)
-                context.Post(delegate { this.statusHandler(this, EventArgs.Empty); }, null);
-            else if(wasOpen && this.statusHandler != null)
-                this.statusHandler(this, EventArgs.Empty);
+            if(wasOpen && this.disconnectHandler != null && context != null)
+                context.Post(delegate { this.disconnectHandler(this, EventArgs.Empty); }, null);
+            else if(wasOpen && this.disconnectHandler != null)
+                this.disconnectHandler(this, EventArgs.Empty);
             return null;
         }
     }

@@ -4,9 +4,9 @@ using System.IO.Ports;
 
 public sealed partial class SerialConnection {
     /// <summary>
-    /// Status callback. Nothing shown here assigns or raises it.
+    /// Called when the link fails; SetDisconnectHandler assigns it.
     /// </summary>
-    private EventHandler statusHandler;
+    private EventHandler disconnectHandler;
     //Calback pointer to where to paste messages received.
     public delegate void DataReceivedHandler(string arg);
     /// <summary>

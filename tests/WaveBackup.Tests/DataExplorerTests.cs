@@ -158,6 +158,6 @@ public class DataExplorerTests : IDisposable {
         Assert.Equal(" - Hide exclusion", day.ToolTipText);
         tree.SelectedNode = Node("/app/ecg/logs/archive_last.txt");
         Session.Call(form, "cms_ex_tvw_exclusion_unignore_Click", null, EventArgs.Empty);
-        Assert.Empty(DeviceClient.History);
+        Assert.Empty(DeviceClient.Exclusions);
     }
 }

@@ -23,11 +23,11 @@ public class RulesTests {
         sorter.sort_column(0);
         Assert.True(sorter.Compare(b, a) > 0);
         sorter.sort_column(6);
-        sorter.sort_ftype(true);
+        sorter.sort_numeric(true);
         Assert.True(sorter.Compare(a, b) < 0);
-        sorter.sort_ftype(false);
+        sorter.sort_numeric(false);
         sorter.sort_column(4);
-        sorter.sort_stype(true);
+        sorter.sort_date(true);
         Assert.True(sorter.Compare(b, a) < 0);
         sorter.sort_column(5);
         Assert.Equal(0, sorter.Compare(a, b));

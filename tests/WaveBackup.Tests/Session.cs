@@ -81,7 +81,7 @@ internal static class Session {
 
     //A main window, loaded, with the shared link state reset.
     public static MainForm OpenWindow() {
-        DeviceClient.History.Clear();
+        DeviceClient.Exclusions.Clear();
         DeviceClient.Cancelled = false;
         DeviceClient.Mode = ConnectionMode.None;
         MainForm form = new MainForm();

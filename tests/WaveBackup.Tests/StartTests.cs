@@ -20,10 +20,10 @@ public class StartTests {
         Assert.True(File.Exists(Path.Combine(AppState.DataDirectory, "WaveBackup.log")));
         Assert.NotNull(ProfileStore.FindProfile("ecg"));
         Assert.Null(ProfileStore.FindProfile("nothing"));
-        DeviceClient.History.Add("/app/ecg/logs");
+        DeviceClient.Exclusions.Add("/app/ecg/logs");
         Session.CloseByUser(form);
         Assert.Equal(new[] { "/app/ecg/logs" }, File.ReadAllLines(blackbook));
-        DeviceClient.History.Clear();
+        DeviceClient.Exclusions.Clear();
         File.Delete(blackbook);
     }
 
