@@ -21,9 +21,9 @@ internal sealed partial class AboutDialog : Form {
     /// </summary>
     public AboutDialog() {
         InitializeComponent();
-        this.Text = string.Format((StringResources.GetString(673677862)), (object)GetAssemblyTitle());
+        this.Text = string.Format(StringResources.GetString(673677862), GetAssemblyTitle());
         this.productNameLabel.Text = GetAssemblyProduct();
-        this.versionLabel.Text = string.Format((StringResources.GetString(673677874)), (object)GetAssemblyVersion());
+        this.versionLabel.Text = string.Format(StringResources.GetString(673677874), GetAssemblyVersion());
         this.copyrightLabel.Text = GetAssemblyCopyright();
         this.companyNameLabel.Text = GetAssemblyCompany();
         this.descriptionTextBox.Text = GetAssemblyDescription();

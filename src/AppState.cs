@@ -25,9 +25,9 @@ public static partial class AppState {
     //Current culture.
     public static CultureInfo UICulture = Thread.CurrentThread.CurrentUICulture;
     //Application ResourceManager.
-    public static ResourceManager Resources = (ResourceManager) null;
+    public static ResourceManager Resources = null;
     //Program settings.
-    public static ApplicationSettingsBase AppSettings = (ApplicationSettingsBase) null;
+    public static ApplicationSettingsBase AppSettings = null;
     //Application outputstream;
     public static TextWriter LogWriter;
 }

@@ -177,20 +177,20 @@ public sealed class CopyProgressForm : Form {
             TimeSpan ts = now.Subtract(this.startTime);
             // Average speed since the start, in bytes per second. Example: 2,048,000 bytes done
             // after 4 s gives 512,000 B/s.
-            double speed = done / ((double) ts.TotalMilliseconds / 1000.0);
-            double tot = this.totalLength - (this.finishedLength + this.fileDone);
+            double speed = done / (ts.TotalMilliseconds / 1000.0);
+            double left = this.totalLength - (this.finishedLength + this.fileDone);
             // Remaining milliseconds. Example: 1,024,000 bytes left at 512,000 B/s gives 2000 ms.
-            double elapsed = tot / speed * 1000.0;
+            double remaining = left / speed * 1000.0;
 
             // Only hours, minutes and seconds are shown, so any whole days in the estimate are
             // left out.
-            TimeSpan telapsed = new TimeSpan(0, 0, 0, 0, (int) elapsed);
+            TimeSpan remainingTime = new TimeSpan(0, 0, 0, 0, (int) remaining);
             string rest = StringResources.GetString(673678137) + 
-                telapsed.Hours.ToString(StringResources.GetString(673678093)) + 
+                remainingTime.Hours.ToString(StringResources.GetString(673678093)) + 
                 StringResources.GetString(673678102) + 
-                telapsed.Minutes.ToString(StringResources.GetString(673678093)) + 
+                remainingTime.Minutes.ToString(StringResources.GetString(673678093)) + 
                 StringResources.GetString(673678102) + 
-                telapsed.Seconds.ToString(StringResources.GetString(673678093));
+                remainingTime.Seconds.ToString(StringResources.GetString(673678093));
 
             // The speed is shown in units of 1024 bytes per second.
             this.estimateLabel.Text = rest + StringResources.GetString(673678110) + (speed / 1024.0).ToString(StringResources.GetString(673677543)) + StringResources.GetString(673677546);
@@ -202,14 +202,14 @@ public sealed class CopyProgressForm : Form {
     private void UpdateProgressBars() {
         int percent;
         //Percentage of total filecopy.
-        percent = (int) ((double) (this.finishedLength + this.fileDone) / (double) this.totalLength * 100.0);
+        percent = (int) ((double) (this.finishedLength + this.fileDone) / this.totalLength * 100.0);
         if(percent > this.totalProgressBar.Maximum)
             percent = this.totalProgressBar.Maximum;
         if(percent < this.totalProgressBar.Minimum)
             percent = this.totalProgressBar.Minimum;
         this.totalProgressBar.Value = percent;
         //Percentage of current file.
-        percent = (int) ((double) this.fileDone / (double) this.fileLength * 100.0);
+        percent = (int) ((double) this.fileDone / this.fileLength * 100.0);
         if(percent > this.fileProgressBar.Maximum)
             percent = this.fileProgressBar.Maximum;
         if(percent < this.fileProgressBar.Minimum)

@@ -16,12 +16,12 @@ public sealed class Crc16Calculator {
         this.initialValue = (ushort)init;
         ushort crc;
         for(int entry = 0; entry < this.table.Length; ++entry) {
-            crc = (ushort)0;
+            crc = 0;
             ushort value = (ushort) (entry << 8);
             for(int bit = 0; bit < 8; ++bit) {
                 // 32768 tests the top bit of the 16-bit register.
-                if((((int) crc ^ (int) value) & 32768) != 0)
-                    crc = (ushort) ((int) crc << 1 ^ (int) polynomial);
+                if(((crc ^ value) & 32768) != 0)
+                    crc = (ushort) (crc << 1 ^ polynomial);
                 else
                     crc <<= 1;
                 value <<= 1;
@@ -33,7 +33,7 @@ public sealed class Crc16Calculator {
     public ushort ComputeChecksum(byte[] data) {
         ushort crc = this.initialValue;
         for(int index = 0; index < data.Length; ++index)
-            crc = (ushort) ((int) crc << 8 ^ (int) this.table[(int) ((int) crc >> 8 ^ 255 & (int) data[index])]);
+            crc = (ushort) (crc << 8 ^ this.table[crc >> 8 ^ 255 & data[index]]);
         return crc;
     }
     //Compute CRC16 as a byte array.

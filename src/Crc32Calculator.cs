@@ -13,36 +13,36 @@ public sealed class Crc32Calculator {
     private ushort[] table = new ushort[256];
     //Constructor
     public Crc32Calculator() {
-        for(ushort entry = 0; (int) entry < this.table.Length; ++entry) {
+        for(ushort entry = 0; entry < this.table.Length; ++entry) {
             ushort crc = 0;
             ushort value = entry;
-            for(byte bit = 0; (int) bit < 8; ++bit) {
+            for(byte bit = 0; bit < 8; ++bit) {
                 // Tests the low bit, because this variant processes the least significant bit
                 // first.
-                if((((int) crc ^ (int) value) & 1) != 0)
-                    crc = (ushort) ((int) crc >> 1 ^ (int) this.polynomial);
+                if(((crc ^ value) & 1) != 0)
+                    crc = (ushort) (crc >> 1 ^ this.polynomial);
                 else
                     crc >>= 1;
                 value >>= 1;
             }
-            this.table[(int) entry] = crc;
+            this.table[entry] = crc;
         }
     }
     //Constructor
     public Crc32Calculator(ushort polynomial) {
         // Builds the same table as the parameterless constructor, but with the given polynomial.
         this.polynomial = polynomial;
-        for(ushort entry = 0; (int) entry < this.table.Length; ++entry) {
+        for(ushort entry = 0; entry < this.table.Length; ++entry) {
             ushort crc = 0;
             ushort value = entry;
-            for(byte bit = 0; (int) bit < 8; ++bit) {
-                if((((int) crc ^ (int) value) & 1) != 0)
-                    crc = (ushort) ((int) crc >> 1 ^ (int) this.polynomial);
+            for(byte bit = 0; bit < 8; ++bit) {
+                if(((crc ^ value) & 1) != 0)
+                    crc = (ushort) (crc >> 1 ^ this.polynomial);
                 else
                     crc >>= 1;
                 value >>= 1;
             }
-            this.table[(int) entry] = crc;
+            this.table[entry] = crc;
         }
     }
     //Compute CRC16 as a 16 bit number.
@@ -51,8 +51,8 @@ public sealed class Crc32Calculator {
         ushort crc = 0;
         for(int index = 0; index < data.Length; ++index) {
             // The byte is truncated to its low 8 bits, so the table index is always in range.
-            byte position = (byte) ((int) crc ^ (int) data[index]);
-            crc = (ushort) ((int) crc >> 8 ^ (int) this.table[(int) position]);
+            byte position = (byte) (crc ^ data[index]);
+            crc = (ushort) (crc >> 8 ^ this.table[position]);
         }
         return crc;
     }

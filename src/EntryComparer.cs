@@ -9,11 +9,10 @@ public sealed class EntryComparer : IComparer<BackupEntry> {
     /// </summary>
     public int Compare(BackupEntry left, BackupEntry right) {
         //Compare the type of element.
-        int num = ((Enum) left.GetKind()).CompareTo((object) right.GetKind());
+        int num = left.GetKind().CompareTo(right.GetKind());
         if (num != 0)
             return num;
         //Compare the name of the elements.
-        num = left.GetName().CompareTo(right.GetName());
-        return num;
+        return left.GetName().CompareTo(right.GetName());
     }
 }

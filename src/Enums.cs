@@ -43,7 +43,3 @@ public enum AccessLevel {
 //Type of AppState's entry handler field.
 public sealed class FileEntryHandler {
 }
-
-//Protocol helper that the seed search constructs.
-public sealed class ProtocolHelper {
-}

@@ -1582,8 +1582,7 @@ public sealed class MainForm : Form
             return;
         }
         str = SerialConnection.FormatResponse(str);
-        RichTextBox box = rtb_responsefromdevice;
-        box.Text = box.Text + str + "\n";
+        rtb_responsefromdevice.Text += str + "\n";
     }
 
     /// <summary>
@@ -1714,8 +1713,7 @@ public sealed class MainForm : Form
         {
             return null;
         }
-        string ret = DeviceClient.Connection.SendCommand(str, true, timeout);
-        return ret;
+        return DeviceClient.Connection.SendCommand(str, true, timeout);
     }
 
     public void SetStatusText(string str)
@@ -2082,16 +2080,13 @@ public sealed class MainForm : Form
         byte[] data = File.ReadAllBytes(dialog.FileName);
         ushort expectedFirst = Convert.ToUInt16(tbx_serial_rsp.Text);
         ushort expectedSecond = Convert.ToUInt16(tbx_serial_log.Text);
-        new ProtocolHelper();
         for (ushort seed = 0; seed < 65535; seed++)
         {
             Crc16Calculator calculator = new Crc16Calculator(ChannelId.All, seed);
             ushort checksum = calculator.ComputeChecksum(data);
-            calculator.ComputeChecksumBytes(data);
             if (checksum == expectedFirst || checksum == expectedSecond)
             {
-                TextBox result = tbx_serial_result;
-                result.Text = result.Text + seed.ToString() + "\n";
+                tbx_serial_result.Text += seed.ToString() + "\n";
             }
         }
     }
@@ -2294,9 +2289,7 @@ public sealed class MainForm : Form
         // Character 3 is Ctrl+C; it copies the selected row's name.
         if (e.KeyChar == 3)
         {
-            ListViewItem item = lv_files.SelectedItems[0];
-            string text = item.Text;
-            Clipboard.SetText(text);
+            Clipboard.SetText(lv_files.SelectedItems[0].Text);
         }
     }
 
@@ -2844,8 +2837,7 @@ public sealed class MainForm : Form
     private void ResponseEvent(object sender, SerialDataReceivedEventArgs e)
     {
         string response = events_comport.ReadExisting();
-        TextBox box = tbx_binfile;
-        box.BeginInvoke(new MethodInvoker(delegate { box.Text = box.Text + response + "\n"; }));
+        tbx_binfile.BeginInvoke(new MethodInvoker(delegate { tbx_binfile.Text += response + "\n"; }));
     }
 
     private void CheckBox24_Click(object sender, EventArgs e)

@@ -33,7 +33,7 @@ internal static class Program {
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run((Form)new MainForm());
+        Application.Run(new MainForm());
         // Settings are saved only after the main form closes normally. The exception handlers exit
         // before this line runs.
         Settings.Default.Save();
