@@ -2080,7 +2080,7 @@ public sealed class MainForm : Form
         byte[] data = File.ReadAllBytes(dialog.FileName);
         ushort expectedFirst = Convert.ToUInt16(tbx_serial_rsp.Text);
         ushort expectedSecond = Convert.ToUInt16(tbx_serial_log.Text);
-        for (ushort seed = 0; seed < 65535; seed++)
+        for (ushort seed = 0; seed < ushort.MaxValue; seed++)
         {
             Crc16Calculator calculator = new Crc16Calculator(ChannelId.All, seed);
             ushort checksum = calculator.ComputeChecksum(data);
